@@ -120,6 +120,8 @@ namespace ValheimResourceInventoryMod
             // The checkbox works as a one-shot button: the handler clears the inventory and sets
             // it back to false.
             ClearInventoryAction.SettingChanged += OnClearInventoryRequested;
+            // Logged before the debug switch is bound, so the hotkeys show whatever its value.
+            LogHotkeys();
             ModLog.DebugEnabled = Config.Bind("System",
                 "Debug logging", false,
                 "Пишет в BepInEx.LogOutput.log подробности работы мода (для диагностики проблем).");
@@ -129,7 +131,6 @@ namespace ValheimResourceInventoryMod
             PanelPositionX.SettingChanged += OnSettingChanged;
             PanelPositionY.SettingChanged += OnSettingChanged;
 
-            LogHotkeys();
             _harmony = new Harmony(PluginGUID);
             PatchAllClassesSafe();
 
@@ -157,8 +158,9 @@ namespace ValheimResourceInventoryMod
             {
                 try
                 {
-                    // Called for every type in the assembly, including ones without Harmony
-                    // attributes.
+                    // Only types with Harmony attributes: on any other type the class processor
+                    // would run a method named Cleanup or Prepare (ResourceUI.Cleanup) as a hook.
+                    if (!type.IsDefined(typeof(HarmonyPatch), false)) continue;
                     var processor = _harmony.CreateClassProcessor(type);
                     if (processor == null) continue;
 

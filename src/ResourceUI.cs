@@ -2658,5 +2658,5 @@ namespace ValheimResourceInventoryMod
     /// <summary>
     /// An empty MonoBehaviour that hosts coroutines, because ResourceUI is not a component.
     /// </summary>
-    public class ResourceUIRunner : MonoBehaviour { }
+    public partial class ResourceUIRunner : MonoBehaviour { }
 }

@@ -15,7 +15,7 @@ namespace ValheimResourceInventoryMod
     /// <summary>
     /// Declares no members, so adding it to an object adds no behaviour.
     /// </summary>
-    public class ResourceUIRunner : MonoBehaviour
+    public partial class ResourceUIRunner : MonoBehaviour
     {
     }
 }

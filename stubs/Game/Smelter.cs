@@ -1,0 +1,212 @@
+// Stand-in for the game's Smelter and Fermenter (not the real Valheim): stations with a ZNetView
+// beside them whose RPCs change their ZDO (fuel, ore queue, fermenter content); their vanilla paths
+// take from the user's bag. Nothing is smelted or fermented over time.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+internal static class StationUtil
+{
+    // The station's view, added when the host didn't (the game's pieces always carry one).
+    public static ZNetView NView(MonoBehaviour station)
+    {
+        var nview = station.GetComponent<ZNetView>();
+        return nview != null ? nview : station.gameObject.AddComponent<ZNetView>();
+    }
+
+    // Vanilla fuel switch: one fuel from the bag, refused when wrong, full or missing.
+    public static bool AddFuel(Humanoid user, ItemDrop.ItemData item, ItemDrop fuelItem, float fuel, float maxFuel, ZNetView nview)
+    {
+        string fuelName = fuelItem.m_itemData.m_shared.m_name;
+        string refusal = item != null && item.m_shared.m_name != fuelName ? "$msg_wrongitem"
+            : fuel > maxFuel - 1 ? "$msg_itsfull"
+            : !user.GetInventory().HaveItem(fuelName) ? "$msg_donthaveany " + fuelName : null;
+        user.Message(MessageHud.MessageType.Center, refusal ?? "$msg_added " + fuelName);
+        if (refusal != null) return false;
+        user.GetInventory().RemoveItem(fuelName, 1);
+        nview.InvokeRPC("RPC_AddFuel");
+        return true;
+    }
+
+    // The bag's first item that is one of the given prefabs.
+    public static ItemDrop.ItemData FindFirst(Inventory inventory, IEnumerable<ItemDrop> prefabs) =>
+        prefabs.Where(p => p != null).Select(p => FindItem(inventory, p.m_itemData.m_shared.m_name)).FirstOrDefault(i => i != null);
+
+    public static ItemDrop.ItemData FindItem(Inventory inventory, string sharedName)
+    {
+        foreach (var item in inventory.GetAllItems())
+            if (item.m_shared.m_name == sharedName) return item;
+        return null;
+    }
+}
+
+public class Smelter : MonoBehaviour
+{
+    [Serializable]
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+    }
+
+    public ItemDrop m_fuelItem;
+    public int m_maxFuel = 10;
+    public int m_maxOre = 10;
+    public float m_addOreAnimationDuration;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    public Animator[] m_animators = new Animator[0];
+
+    private ZNetView m_nview;
+    private float m_addedOreTime = -1000f;
+
+    private void Awake() => m_nview = StationUtil.NView(this);
+
+    private float GetFuel() => m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
+
+    private int GetQueueSize() => m_nview.GetZDO().GetInt(ZDOVars.s_queued);
+
+    private bool IsItemAllowed(string itemName) => m_conversion.Any(c => c.m_from != null && c.m_from.gameObject.name == itemName);
+
+    private ItemConversion GetConversion(ItemDrop.ItemData item) =>
+        m_conversion.FirstOrDefault(c => c.m_from != null && c.m_from.m_itemData.m_shared.m_name == item.m_shared.m_name);
+
+    private ItemDrop.ItemData FindCookableItem(Inventory inventory) => StationUtil.FindFirst(inventory, m_conversion.Select(c => c.m_from));
+
+    public bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    {
+        return StationUtil.AddFuel(user, item, m_fuelItem, GetFuel(), m_maxFuel, m_nview);
+    }
+
+    public bool OnAddOre(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    {
+        if (item == null) item = FindCookableItem(user.GetInventory());
+        if (item == null)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_noprocessableitems");
+            return false;
+        }
+        var conversion = GetConversion(item);
+        if (conversion == null)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_wontwork");
+            return false;
+        }
+        if (GetQueueSize() >= m_maxOre)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
+            return false;
+        }
+        if (!user.GetInventory().ContainsItem(item)) item = StationUtil.FindItem(user.GetInventory(), item.m_shared.m_name);
+        if (item == null) return false;
+        user.Message(MessageHud.MessageType.Center, "$msg_added " + item.m_shared.m_name);
+        user.GetInventory().RemoveItem(item, 1);
+        m_nview.InvokeRPC("RPC_AddOre", conversion.m_from.gameObject.name);
+        m_addedOreTime = Time.time;
+        return true;
+    }
+
+    private void RPC_AddFuel(long sender)
+    {
+        m_nview.GetZDO().Set(ZDOVars.s_fuel, GetFuel() + 1f);
+    }
+
+    // Queues the ore by prefab name: "item0".."itemN" and the queue size.
+    private void RPC_AddOre(long sender, string name)
+    {
+        if (!IsItemAllowed(name)) return;
+        var zdo = m_nview.GetZDO();
+        int queued = GetQueueSize();
+        zdo.Set("item" + queued, name);
+        zdo.Set(ZDOVars.s_queued, queued + 1);
+    }
+}
+
+public class Fermenter : MonoBehaviour
+{
+    public enum Status { Empty, Fermenting }
+
+    [Serializable]
+    public class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+        public int m_producedItems = 6;
+    }
+
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
+
+    private ZNetView m_nview;
+    private bool m_hasRoof = true;
+    private bool m_exposed;
+
+    private void Awake() => m_nview = StationUtil.NView(this);
+
+    private Status GetStatus() => m_nview.GetZDO().GetString(ZDOVars.s_content) == "" ? Status.Empty : Status.Fermenting;
+
+    // The world can't be probed here: m_hasRoof and m_exposed stay as set.
+    private void UpdateCover(float dt, bool forceUpdate) { }
+
+    private bool IsItemAllowed(string itemName) => m_conversion.Any(c => c.m_from != null && c.m_from.gameObject.name == itemName);
+
+    private ItemDrop.ItemData FindCookableItem(Inventory inventory) => StationUtil.FindFirst(inventory, m_conversion.Select(c => c.m_from));
+
+    private string PrefabNameOf(ItemDrop.ItemData item)
+    {
+        foreach (var conversion in m_conversion)
+            if (conversion.m_from != null && conversion.m_from.m_itemData.m_shared.m_name == item.m_shared.m_name)
+                return conversion.m_from.gameObject.name;
+        return null;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (!PrivateArea.CheckAccess(transform.position)) return false;
+        if (GetStatus() != Status.Empty) return false;
+        return AddFromBag(user, item);
+    }
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold) return false;
+        if (!PrivateArea.CheckAccess(transform.position)) return true;
+        if (GetStatus() != Status.Empty) return false;
+        UpdateCover(0f, true);
+        if (!m_hasRoof)
+        {
+            user.Message(MessageHud.MessageType.Center, "$piece_fermenter_needroof");
+            return false;
+        }
+        if (m_exposed)
+        {
+            user.Message(MessageHud.MessageType.Center, "$piece_fermenter_exposed");
+            return false;
+        }
+        var item = FindCookableItem(user.GetInventory());
+        if (item == null)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_noprocessableitems");
+            return false;
+        }
+        return AddFromBag(user, item);
+    }
+
+    private bool AddFromBag(Humanoid user, ItemDrop.ItemData item)
+    {
+        string prefabName = PrefabNameOf(item);
+        if (prefabName == null) return false;
+        var piece = user.GetInventory().ContainsItem(item) ? item : StationUtil.FindItem(user.GetInventory(), item.m_shared.m_name);
+        if (piece == null) return false;
+        user.Message(MessageHud.MessageType.Center, "$msg_added " + item.m_shared.m_name);
+        user.GetInventory().RemoveItem(piece, 1);
+        m_nview.InvokeRPC("RPC_AddItem", prefabName);
+        return true;
+    }
+
+    // Loads the fermenter with the item's prefab name.
+    private void RPC_AddItem(long sender, string name)
+    {
+        if (GetStatus() != Status.Empty || !IsItemAllowed(name)) return;
+        m_nview.GetZDO().Set(ZDOVars.s_content, name);
+    }
+}

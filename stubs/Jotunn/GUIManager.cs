@@ -1,0 +1,89 @@
+// Stand-in for Jotunn's GUIManager (not the real Jotunn): the custom GUI canvases made when the
+// game scene "main" loads, blank named sprites for missing art, a font, colors, and input blocking.
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace Jotunn.Managers
+{
+    public class GUIManager
+    {
+        public static GUIManager Instance { get; private set; }
+        public static GameObject CustomGUIFront { get; private set; }
+        public static GameObject CustomGUIBack { get; private set; }
+
+        // Host side: the state last set by BlockInput.
+        public static bool IsInputBlocked { get; private set; }
+
+        public Color ValheimOrange = new Color(1f, 0.631f, 0.235f, 1f);
+        public TMP_FontAsset TMP_AveriaSansLibre { get; private set; }
+        public ColorBlock ValheimButtonColorBlock { get; private set; }
+
+        private readonly Dictionary<string, Sprite> sprites = new Dictionary<string, Sprite>();
+
+        internal static void Init()
+        {
+            if (Instance != null) return;
+            Instance = new GUIManager();
+            SceneManager.sceneLoaded += Instance.OnSceneLoaded;
+        }
+
+        private GUIManager()
+        {
+            TMP_AveriaSansLibre = ScriptableObject.CreateInstance<TMP_FontAsset>();
+            TMP_AveriaSansLibre.name = "AveriaSansLibre-Regular";
+            ValheimButtonColorBlock = new ColorBlock
+            {
+                normalColor = new Color(0.82f, 0.82f, 0.82f, 1f),
+                highlightedColor = Color.white,
+                pressedColor = new Color(0.54f, 0.56f, 0.56f, 1f),
+                selectedColor = Color.white,
+                disabledColor = new Color(0.57f, 0.57f, 0.57f, 0.5f),
+                colorMultiplier = 1f,
+                fadeDuration = 0.1f
+            };
+        }
+
+        private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name != "main") return;
+            if (CustomGUIFront == null) CustomGUIFront = CreateCanvas("CustomGUIFront", scene, 30000);
+            if (CustomGUIBack == null) CustomGUIBack = CreateCanvas("CustomGUIBack", scene, 1);
+        }
+
+        // A full-screen overlay canvas, a root object of the given scene.
+        private static GameObject CreateCanvas(string name, Scene scene, int sortingOrder)
+        {
+            var go = new GameObject(name, typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
+            SceneManager.MoveGameObjectToScene(go, scene);
+            var rect = go.GetComponent<RectTransform>();
+            rect.anchorMin = Vector2.zero;
+            rect.anchorMax = Vector2.zero;
+            rect.pivot = new Vector2(0.5f, 0.5f);
+            rect.sizeDelta = new Vector2(Screen.width, Screen.height);
+            rect.anchoredPosition = new Vector2(Screen.width / 2f, Screen.height / 2f);
+            var canvas = go.GetComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.sortingOrder = sortingOrder;
+            return go;
+        }
+
+        // Missing art: a blank sprite with the asked name, one per name.
+        public Sprite GetSprite(string spriteName)
+        {
+            if (sprites.TryGetValue(spriteName, out var cached) && cached != null) return cached;
+            var texture = new Texture2D(4, 4) { name = spriteName };
+            var sprite = Sprite.Create(texture, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
+            sprite.name = spriteName;
+            sprites[spriteName] = sprite;
+            return sprite;
+        }
+
+        public static void BlockInput(bool block)
+        {
+            IsInputBlocked = block;
+        }
+    }
+}

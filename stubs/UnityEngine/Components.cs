@@ -1,0 +1,89 @@
+// Stand-in for the Unity engine's assets and built-in components (not the real UnityEngine): textures
+// and sprites hold sizes only (nothing is drawn), canvases and canvas groups carry the settings the
+// EventSystem stand-in reads, the animator keeps its parameters, and physics hits nothing.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Texture : Object
+    {
+        public int width { get; protected set; }
+        public int height { get; protected set; }
+    }
+
+    public class Texture2D : Texture
+    {
+        public Texture2D(int width, int height)
+        {
+            this.width = width;
+            this.height = height;
+        }
+    }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
+            new Sprite { texture = texture, rect = rect, pivot = pivot };
+    }
+
+    public class Material : Object { }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
+    }
+
+    public class Camera : Behaviour { }
+
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    public sealed class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
+        public Camera worldCamera { get; set; }
+        public bool overrideSorting { get; set; }
+        public int sortingOrder { get; set; }
+        public float scaleFactor { get; set; } = 1f;
+        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
+        public static void ForceUpdateCanvases() { }
+    }
+
+    public sealed class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
+        public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
+        public bool ignoreParentGroups { get; set; }
+    }
+
+    public class Animator : Behaviour
+    {
+        private readonly Dictionary<string, object> m_parameters = new Dictionary<string, object>();
+        public void SetBool(string name, bool value) => m_parameters[name] = value;
+        public void SetFloat(string name, float value) => m_parameters[name] = value;
+        public bool GetBool(string name) => m_parameters.TryGetValue(name, out var v) && (bool)v;
+        public float GetFloat(string name) => m_parameters.TryGetValue(name, out var v) ? (float)v : 0f;
+    }
+
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+
+    public struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+    }
+
+    public static class Physics
+    {
+        /// <summary>There is no world geometry here, so a ray hits nothing.</summary>
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = ~0, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default;
+            return false;
+        }
+    }
+}

@@ -1,0 +1,219 @@
+// Stand-in for Unity's UnityEngine.EventSystems (not the real one): once a frame the EventSystem
+// raycasts the mouse position against the UI (the topmost active raycast-target Graphic under a
+// canvas, inside every RectMask2D above it, with no CanvasGroup above it that blocks raycasts) and
+// delivers the handler calls as Unity does: enter/exit on moves, down/up/click, begin/drag/end drags,
+// wheel scroll, and selection (ISelectHandler/IDeselectHandler) on press.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.UI;
+
+namespace UnityEngine.EventSystems
+{
+    public interface IEventSystemHandler { }
+    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
+    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
+    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
+    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
+    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
+    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
+    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
+    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
+
+    public class UIBehaviour : MonoBehaviour { }
+
+    public abstract class AbstractEventData
+    {
+        public bool used { get; private set; }
+        public void Use() => used = true;
+    }
+
+    public class BaseEventData : AbstractEventData
+    {
+        public BaseEventData(EventSystem eventSystem) { this.eventSystem = eventSystem; }
+        public EventSystem eventSystem { get; }
+        public GameObject selectedObject => eventSystem?.currentSelectedGameObject;
+    }
+
+    public class PointerEventData : BaseEventData
+    {
+        public enum InputButton { Left, Right, Middle }
+
+        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public InputButton button { get; set; }
+        public Vector2 position { get; set; }
+        public Vector2 delta { get; set; }
+        public Vector2 pressPosition { get; set; }
+        public Vector2 scrollDelta { get; set; }
+        public GameObject pointerEnter { get; set; }
+        public GameObject pointerPress { get; set; }
+        public GameObject pointerDrag { get; set; }
+        public bool dragging { get; set; }
+        public int clickCount { get; set; }
+    }
+
+    public static class ExecuteEvents
+    {
+        /// <summary>Calls the handler on every enabled component of the object that implements it.</summary>
+        public static bool Execute<T>(GameObject target, Action<T> call) where T : IEventSystemHandler
+        {
+            if (target == null) return false;
+            var handlers = target.m_components.OfType<T>().Where(h => !(h is Behaviour b) || b.isActiveAndEnabled).ToList();
+            foreach (var h in handlers)
+            {
+                try { call(h); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+            return handlers.Count > 0;
+        }
+
+        /// <summary>The object itself or its nearest parent that handles T.</summary>
+        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
+        {
+            for (var t = root?.transform; t != null; t = t.parent)
+                if (t.gameObject.m_components.OfType<T>().Any(h => !(h is Behaviour b) || b.isActiveAndEnabled))
+                    return t.gameObject;
+            return null;
+        }
+
+        public static GameObject ExecuteHierarchy<T>(GameObject root, Action<T> call) where T : IEventSystemHandler
+        {
+            var go = GetEventHandler<T>(root);
+            Execute(go, call);
+            return go;
+        }
+    }
+
+    public class EventSystem : UIBehaviour
+    {
+        public static EventSystem current { get; set; }
+
+        private GameObject m_selected;
+        private GameObject m_hovered;
+        private Vector2 m_lastPosition;
+        private readonly Dictionary<PointerEventData.InputButton, PointerEventData> m_presses =
+            new Dictionary<PointerEventData.InputButton, PointerEventData>();
+
+        public GameObject currentSelectedGameObject => m_selected;
+
+        private void OnEnable() => current = this;
+
+        private void OnDisable()
+        {
+            if (current == this) current = null;
+        }
+
+        public void SetSelectedGameObject(GameObject selected)
+        {
+            if (m_selected == selected) return;
+            var old = m_selected;
+            m_selected = selected;
+            var data = new BaseEventData(this);
+            ExecuteEvents.Execute<IDeselectHandler>(old, h => h.OnDeselect(data));
+            ExecuteEvents.Execute<ISelectHandler>(selected, h => h.OnSelect(data));
+        }
+
+        /// <summary>The topmost raycast-target graphic under the screen point, or null.</summary>
+        public GameObject RaycastTop(Vector2 point)
+        {
+            GameObject top = null;
+            var roots = Engine.Roots().Where(g => g.activeInHierarchy && g.GetComponent<Canvas>() != null)
+                .OrderBy(g => g.GetComponent<Canvas>().sortingOrder);
+            foreach (var root in roots)
+                foreach (var go in Engine.Walk(root))
+                {
+                    var graphic = go.GetComponent<Graphic>();
+                    if (graphic != null && graphic.raycastTarget && graphic.isActiveAndEnabled && Hits(go, point)) top = go;
+                }
+            return top;
+        }
+
+        private static bool Hits(GameObject go, Vector2 point)
+        {
+            if (!(go.transform is RectTransform rt) || !rt.ContainsScreenPoint(point)) return false;
+            for (var t = go.transform; t != null; t = t.parent)
+            {
+                var group = t.GetComponent<CanvasGroup>();
+                if (group != null && group.enabled && !group.blocksRaycasts) return false;
+                if (t.GetComponent<RectMask2D>() != null && !((RectTransform)t).ContainsScreenPoint(point)) return false;
+            }
+            return true;
+        }
+
+        private static List<GameObject> Chain(GameObject go)
+        {
+            var list = new List<GameObject>();
+            for (var t = go?.transform; t != null; t = t.parent) list.Add(t.gameObject);
+            return list;
+        }
+
+        /// <summary>Delivers this frame's pointer events (called by Engine.Step).</summary>
+        internal void Process()
+        {
+            Vector2 pos = Input.mousePosition;
+            var delta = pos - m_lastPosition;
+            m_lastPosition = pos;
+            var hit = RaycastTop(pos);
+
+            var enter = new PointerEventData(this) { position = pos, delta = delta, pointerEnter = hit };
+            var oldChain = Chain(m_hovered);
+            var newChain = Chain(hit);
+            foreach (var go in oldChain.Where(g => g != null && !newChain.Contains(g)))
+                ExecuteEvents.Execute<IPointerExitHandler>(go, h => h.OnPointerExit(enter));
+            foreach (var go in newChain.Where(g => !oldChain.Contains(g)).Reverse())
+                ExecuteEvents.Execute<IPointerEnterHandler>(go, h => h.OnPointerEnter(enter));
+            m_hovered = hit;
+
+            foreach (PointerEventData.InputButton button in Enum.GetValues(typeof(PointerEventData.InputButton)))
+            {
+                var key = KeyCode.Mouse0 + (int)button;
+                if (Input.GetKeyDown(key))
+                {
+                    var data = new PointerEventData(this) { button = button, position = pos, pressPosition = pos };
+                    if (button == PointerEventData.InputButton.Left)
+                        SetSelectedGameObject(ExecuteEvents.GetEventHandler<ISelectHandler>(hit));
+                    data.pointerPress = ExecuteEvents.ExecuteHierarchy<IPointerDownHandler>(hit, h => h.OnPointerDown(data))
+                        ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit);
+                    data.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(hit);
+                    m_presses[button] = data;
+                }
+
+                if (!m_presses.TryGetValue(button, out var press)) continue;
+                press.position = pos;
+                press.delta = delta;
+                if (Input.GetKey(key) && press.pointerDrag != null && delta != Vector2.zero)
+                {
+                    if (!press.dragging)
+                    {
+                        press.dragging = true;
+                        ExecuteEvents.Execute<IBeginDragHandler>(press.pointerDrag, h => h.OnBeginDrag(press));
+                    }
+                    ExecuteEvents.Execute<IDragHandler>(press.pointerDrag, h => h.OnDrag(press));
+                }
+
+                if (Input.GetKeyUp(key) || !Input.GetKey(key))
+                {
+                    m_presses.Remove(button);
+                    ExecuteEvents.Execute<IPointerUpHandler>(press.pointerPress, h => h.OnPointerUp(press));
+                    var click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit);
+                    if (!press.dragging && click != null && click == press.pointerPress)
+                    {
+                        press.clickCount = 1;
+                        ExecuteEvents.Execute<IPointerClickHandler>(click, h => h.OnPointerClick(press));
+                    }
+                    if (press.dragging)
+                        ExecuteEvents.Execute<IEndDragHandler>(press.pointerDrag, h => h.OnEndDrag(press));
+                }
+            }
+
+            if (Input.mouseScrollDelta != Vector2.zero)
+            {
+                var data = new PointerEventData(this) { position = pos, scrollDelta = Input.mouseScrollDelta };
+                ExecuteEvents.ExecuteHierarchy<IScrollHandler>(hit, h => h.OnScroll(data));
+            }
+        }
+    }
+}

@@ -1,0 +1,200 @@
+// Stand-in for the Unity engine's transforms (not the real UnityEngine): the transform tree with
+// Find and sibling order, and RectTransform's layout rules in screen pixels under a screen-space
+// overlay canvas (rect size = parent size x (anchorMax - anchorMin) + sizeDelta, the pivot placed at
+// anchoredPosition from the anchor point). Rotation is kept but not applied to UI points.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class Transform : Component, IEnumerable
+    {
+        internal Transform m_parent;
+        internal readonly List<Transform> m_children = new List<Transform>();
+        internal Vector3 m_localPosition;
+        private Vector3 m_localScale = Vector3.one;
+
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        public Quaternion rotation
+        {
+            get => m_parent == null ? localRotation : m_parent.rotation * localRotation;
+            set => localRotation = value;
+        }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
+        public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
+        public virtual Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
+
+        public Vector3 position
+        {
+            get => m_parent == null ? localPosition : m_parent.TransformPoint(localPosition);
+            set => localPosition = m_parent == null ? value : m_parent.InverseTransformPoint(value);
+        }
+
+        public Vector3 TransformPoint(Vector3 p) => position + Vector3.Scale(lossyScale, p);
+
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            var d = p - position;
+            var s = lossyScale;
+            float Div(float a, float b) => b == 0f ? 0f : a / b;
+            return new Vector3(Div(d.x, s.x), Div(d.y, s.y), Div(d.z, s.z));
+        }
+
+        public Transform parent { get => m_parent; set => SetParent(value, true); }
+        public Transform root => m_parent == null ? this : m_parent.root;
+        public int childCount => m_children.Count;
+        public Transform GetChild(int index) => m_children[index];
+
+        public void SetParent(Transform newParent) => SetParent(newParent, true);
+
+        public void SetParent(Transform newParent, bool worldPositionStays)
+        {
+            if (newParent == this) return;
+            var go = gameObject;
+            bool wasActive = go.activeInHierarchy;
+            var world = position;
+            m_parent?.m_children.Remove(this);
+            m_parent = newParent;
+            newParent?.m_children.Add(this);
+            if (worldPositionStays) position = world;
+            if (wasActive != go.activeInHierarchy) Engine.ActiveChanged(go, !wasActive);
+        }
+
+        /// <summary>Finds a child by name, or a path of names separated by '/'.</summary>
+        public Transform Find(string path)
+        {
+            Transform t = this;
+            foreach (var part in path.Split('/'))
+            {
+                t = t.m_children.FirstOrDefault(c => c.name == part);
+                if (t == null) return null;
+            }
+            return t;
+        }
+
+        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
+
+        public void SetSiblingIndex(int index)
+        {
+            if (m_parent == null) return;
+            m_parent.m_children.Remove(this);
+            m_parent.m_children.Insert(Mathf.Clamp(index, 0, m_parent.m_children.Count), this);
+        }
+
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public bool IsChildOf(Transform p) => this == p || (m_parent != null && m_parent.IsChildOf(p));
+        public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
+
+        internal virtual void CopyFrom(Transform other)
+        {
+            m_localPosition = other.m_localPosition;
+            m_localScale = other.m_localScale;
+            localRotation = other.localRotation;
+        }
+    }
+
+    public sealed class RectTransform : Transform
+    {
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
+        public Vector2 anchoredPosition { get; set; }
+
+        /// <summary>The parent's rect in the parent's local space; the screen for a root canvas.</summary>
+        private Rect ParentRect => m_parent is RectTransform p ? p.rect : new Rect(0, 0, Screen.width, Screen.height);
+
+        private void Anchors(out Vector2 min, out Vector2 max)
+        {
+            var pr = ParentRect;
+            min = pr.min + Vector2.Scale(pr.size, anchorMin);
+            max = pr.min + Vector2.Scale(pr.size, anchorMax);
+        }
+
+        public Rect rect
+        {
+            get
+            {
+                Anchors(out var min, out var max);
+                var size = max - min + sizeDelta;
+                return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
+            }
+        }
+
+        public override Vector3 localPosition
+        {
+            get
+            {
+                Anchors(out var min, out var max);
+                var p = min + Vector2.Scale(max - min, pivot) + anchoredPosition;
+                return new Vector3(p.x, p.y, m_localPosition.z);
+            }
+            set
+            {
+                var current = localPosition;
+                anchoredPosition += new Vector2(value.x - current.x, value.y - current.y);
+                m_localPosition.z = value.z;
+            }
+        }
+
+        public Vector2 offsetMin
+        {
+            get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
+            set
+            {
+                var offset = value - offsetMin;
+                sizeDelta -= offset;
+                anchoredPosition += Vector2.Scale(offset, Vector2.one - pivot);
+            }
+        }
+
+        public Vector2 offsetMax
+        {
+            get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
+            set
+            {
+                var offset = value - offsetMax;
+                sizeDelta += offset;
+                anchoredPosition += Vector2.Scale(offset, pivot);
+            }
+        }
+
+        /// <summary>Bottom-left, top-left, top-right, bottom-right, in screen pixels.</summary>
+        public void GetWorldCorners(Vector3[] corners)
+        {
+            var r = rect;
+            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
+            corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
+            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
+            corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
+        }
+
+        internal bool ContainsScreenPoint(Vector2 screenPoint) => rect.Contains((Vector2)InverseTransformPoint(screenPoint));
+
+        internal override void CopyFrom(Transform other)
+        {
+            base.CopyFrom(other);
+            if (other is RectTransform r)
+            {
+                anchorMin = r.anchorMin; anchorMax = r.anchorMax; pivot = r.pivot;
+                sizeDelta = r.sizeDelta; anchoredPosition = r.anchoredPosition;
+            }
+        }
+    }
+
+    public static class RectTransformUtility
+    {
+        /// <summary>Screen-space overlay: the camera is null and screen pixels are world units.</summary>
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = rect.InverseTransformPoint(screenPoint);
+            return true;
+        }
+
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => rect.ContainsScreenPoint(screenPoint);
+    }
+}
