@@ -60,10 +60,9 @@ namespace Jotunn.Managers
             SceneManager.MoveGameObjectToScene(go, scene);
             var rect = go.GetComponent<RectTransform>();
             rect.anchorMin = Vector2.zero;
-            rect.anchorMax = Vector2.zero;
-            rect.pivot = new Vector2(0.5f, 0.5f);
-            rect.sizeDelta = new Vector2(Screen.width, Screen.height);
-            rect.anchoredPosition = new Vector2(Screen.width / 2f, Screen.height / 2f);
+            rect.anchorMax = Vector2.one;
+            rect.sizeDelta = Vector2.zero;
+            rect.anchoredPosition = Vector2.zero;
             var canvas = go.GetComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             canvas.sortingOrder = sortingOrder;
