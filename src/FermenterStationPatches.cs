@@ -71,9 +71,8 @@ namespace ValheimResourceInventoryMod
                 var nview = Traverse.Create(__instance).Field("m_nview").GetValue<ZNetView>();
                 if (nview != null)
                 {
-                    // The fermenter RPC takes the stable hash of the prefab name, not the name
-                    // itself.
-                    nview.InvokeRPC("RPC_AddItem", prefabName.GetStableHashCode(), false);
+                    // The fermenter RPC takes the prefab name, as the vanilla path sends it.
+                    nview.InvokeRPC("RPC_AddItem", prefabName, false);
                 }
 
                 ui.OnResourcesChanged();
@@ -158,7 +157,7 @@ namespace ValheimResourceInventoryMod
                         var nview = Traverse.Create(__instance).Field("m_nview").GetValue<ZNetView>();
                         if (nview != null)
                         {
-                            nview.InvokeRPC("RPC_AddItem", prefabName.GetStableHashCode(), false);
+                            nview.InvokeRPC("RPC_AddItem", prefabName, false);
                         }
 
                         ui.OnResourcesChanged();
