@@ -88,7 +88,11 @@ namespace ValheimResourceInventoryMod
                     }
 
                     string materialName = fireworkItem.m_fireworkItem.m_itemData.m_shared.m_name;
-                    int countInInventory = user.GetInventory().CountItems(materialName);
+                    // The bag's own items only: CountItems on the player's bag already includes the
+                    // store, which is counted below.
+                    int countInInventory = 0;
+                    foreach (var bagItem in user.GetInventory().GetAllItems())
+                        if (bagItem.m_shared.m_name == materialName) countInInventory += bagItem.m_stack;
                     // Only the first resource slot whose name matches is counted and drawn from.
                     int countInResourceInventory = 0;
                     CustomInventorySlot slot = null;
