@@ -3,12 +3,13 @@ using System.Collections.Generic;
 namespace ValheimResourceInventoryMod
 {
   /// <summary>
-  /// Saved form of the store. New data gets Version 2.
+  /// Saved form of the store. Every save sets Version 2; no initializer here, so an old-format
+  /// map (no "Version") reads as 0 and is converted on load.
   /// </summary>
   [System.Serializable]
   public class ResourceInventoryData
   {
     public List<CustomInventorySlot> Slots = new List<CustomInventorySlot>();
-    public int Version = 2;
+    public int Version;
   }
 }
