@@ -130,6 +130,7 @@ namespace Example
         /// wakes and is told it spawned.</summary>
         public static Player SpawnPlayer(Dictionary<string, string> customData = null)
         {
+            spawnLogStart = Debug.Lines.Count;
             var go = new GameObject("Player");
             go.SetActive(false);
             var player = go.AddComponent<Player>();
@@ -140,10 +141,13 @@ namespace Example
             return player;
         }
 
-        /// <summary>Runs frames until the plug-in says it loaded the store (or 15 s of game time).</summary>
+        private static int spawnLogStart;
+
+        /// <summary>Runs frames until the plug-in says, since the last spawn, that it loaded the
+        /// store (or 15 s of game time); with the GUI and item database ready it says so at once.</summary>
         public static bool RunUntilStoreLoaded()
         {
-            int start = Debug.Lines.Count;
+            int start = spawnLogStart;
             for (int frame = 0; frame < 15 * 60; frame++)
             {
                 Engine.Step();
