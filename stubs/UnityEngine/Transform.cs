@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine's transforms (not the real UnityEngine): the transform tree with
 // Find and sibling order, and RectTransform's layout rules in screen pixels under a screen-space
 // overlay canvas (rect size = parent size x (anchorMax - anchorMin) + sizeDelta, the pivot placed at
-// anchoredPosition from the anchor point). Rotation is kept but not applied to UI points.
+// anchoredPosition from the anchor point; a root canvas covers the screen, as Unity drives it).
+// Rotation is kept but not applied to UI points.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -108,6 +109,9 @@ namespace UnityEngine
         /// <summary>The parent's rect in the parent's local space; the screen for a root canvas.</summary>
         private Rect ParentRect => m_parent is RectTransform p ? p.rect : new Rect(0, 0, Screen.width, Screen.height);
 
+        /// <summary>A root canvas: its rect is the screen whatever its own settings.</summary>
+        private bool IsRootCanvas => m_parent == null && GetComponent<Canvas>() != null;
+
         private void Anchors(out Vector2 min, out Vector2 max)
         {
             var pr = ParentRect;
@@ -120,7 +124,7 @@ namespace UnityEngine
             get
             {
                 Anchors(out var min, out var max);
-                var size = max - min + sizeDelta;
+                var size = IsRootCanvas ? new Vector2(Screen.width, Screen.height) : max - min + sizeDelta;
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
         }
@@ -130,7 +134,8 @@ namespace UnityEngine
             get
             {
                 Anchors(out var min, out var max);
-                var p = min + Vector2.Scale(max - min, pivot) + anchoredPosition;
+                var p = IsRootCanvas ? Vector2.Scale(new Vector2(Screen.width, Screen.height), pivot)
+                    : min + Vector2.Scale(max - min, pivot) + anchoredPosition;
                 return new Vector3(p.x, p.y, m_localPosition.z);
             }
             set
