@@ -73,6 +73,7 @@ namespace Example
                 Localization.instance.AddWord(item.shared, item.display);
                 var go = new GameObject(item.prefab);
                 go.transform.SetParent(Prefabs.transform, false);
+                go.AddComponent<ZNetView>();
                 var shared = go.AddComponent<ItemDrop>().m_itemData.m_shared;
                 shared.m_name = item.shared;
                 shared.m_description = item.shared + "_description";

@@ -88,6 +88,8 @@ public class Player : Humanoid
         foreach (ItemDrop item in FindObjectsOfType<ItemDrop>())
         {
             if (item.m_itemData == null) continue;
+            var nview = item.GetComponent<ZNetView>();
+            if (nview != null && !nview.IsValid()) continue;
             if (Vector3.Distance(item.transform.position, transform.position) > m_autoPickupRange) continue;
             if (!m_inventory.CanAddItem(item.m_itemData, item.m_itemData.m_stack)) continue;
             float weight = item.m_itemData.GetWeight();

@@ -85,6 +85,7 @@ public class ZNetView : MonoBehaviour
     }
 
     public bool IsValid() => m_zdo != null;
+    public void ResetZDO() => m_zdo = null;
     public ZDO GetZDO() => m_zdo;
     public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
     public bool IsOwner() => m_zdo != null && m_zdo.GetOwner() == s_localPeerID;
@@ -143,5 +144,11 @@ public class ZNetScene : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
+    // The object's network data goes at once (its view is no longer valid); the object at the end of
+    // the frame.
+    public void Destroy(GameObject go)
+    {
+        go.GetComponent<ZNetView>()?.ResetZDO();
+        UnityEngine.Object.Destroy(go);
+    }
 }

@@ -100,17 +100,22 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 sizeDelta { get; set; } = new Vector2(100, 100);
-        public Vector2 anchoredPosition { get; set; }
+        private Vector2 m_anchorMin = new Vector2(0.5f, 0.5f), m_anchorMax = new Vector2(0.5f, 0.5f);
+        private Vector2 m_pivot = new Vector2(0.5f, 0.5f), m_sizeDelta = new Vector2(100, 100), m_anchoredPosition;
+        private static Vector2 ScreenSize => new Vector2(Screen.width, Screen.height);
+
+        /// <summary>A root canvas's RectTransform is driven as Unity drives it: the screen's size,
+        /// anchored at its bottom-left corner, whatever was set.</summary>
+        private bool IsRootCanvas => m_parent == null && GetComponent<Canvas>() != null;
+
+        public Vector2 anchorMin { get => IsRootCanvas ? Vector2.zero : m_anchorMin; set => m_anchorMin = value; }
+        public Vector2 anchorMax { get => IsRootCanvas ? Vector2.zero : m_anchorMax; set => m_anchorMax = value; }
+        public Vector2 pivot { get => IsRootCanvas ? new Vector2(0.5f, 0.5f) : m_pivot; set => m_pivot = value; }
+        public Vector2 sizeDelta { get => IsRootCanvas ? ScreenSize : m_sizeDelta; set => m_sizeDelta = value; }
+        public Vector2 anchoredPosition { get => IsRootCanvas ? ScreenSize / 2f : m_anchoredPosition; set => m_anchoredPosition = value; }
 
         /// <summary>The parent's rect in the parent's local space; the screen for a root canvas.</summary>
         private Rect ParentRect => m_parent is RectTransform p ? p.rect : new Rect(0, 0, Screen.width, Screen.height);
-
-        /// <summary>A root canvas: its rect is the screen whatever its own settings.</summary>
-        private bool IsRootCanvas => m_parent == null && GetComponent<Canvas>() != null;
 
         private void Anchors(out Vector2 min, out Vector2 max)
         {
@@ -124,7 +129,7 @@ namespace UnityEngine
             get
             {
                 Anchors(out var min, out var max);
-                var size = IsRootCanvas ? new Vector2(Screen.width, Screen.height) : max - min + sizeDelta;
+                var size = max - min + sizeDelta;
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
         }
@@ -134,8 +139,7 @@ namespace UnityEngine
             get
             {
                 Anchors(out var min, out var max);
-                var p = IsRootCanvas ? Vector2.Scale(new Vector2(Screen.width, Screen.height), pivot)
-                    : min + Vector2.Scale(max - min, pivot) + anchoredPosition;
+                var p = min + Vector2.Scale(max - min, pivot) + anchoredPosition;
                 return new Vector3(p.x, p.y, m_localPosition.z);
             }
             set
