@@ -53,16 +53,12 @@ namespace Jotunn.Managers
             if (CustomGUIBack == null) CustomGUIBack = CreateCanvas("CustomGUIBack", scene, 1);
         }
 
-        // A full-screen overlay canvas, a root object of the given scene.
+        // A full-screen overlay canvas (the engine sizes a root canvas to the screen), a root object
+        // of the given scene.
         private static GameObject CreateCanvas(string name, Scene scene, int sortingOrder)
         {
             var go = new GameObject(name, typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
             SceneManager.MoveGameObjectToScene(go, scene);
-            var rect = go.GetComponent<RectTransform>();
-            rect.anchorMin = Vector2.zero;
-            rect.anchorMax = Vector2.one;
-            rect.sizeDelta = Vector2.zero;
-            rect.anchoredPosition = Vector2.zero;
             var canvas = go.GetComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             canvas.sortingOrder = sortingOrder;
