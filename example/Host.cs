@@ -92,22 +92,23 @@ namespace Example
             sfx.transform.SetParent(Prefabs.transform, false);
         }
 
-        /// <summary>A game canvas with InventoryGui > root > Player (the bag's grid) and Container
-        /// (an open chest's grid), and a close button that plays the GUI sound.</summary>
+        /// <summary>A game canvas with InventoryGui > root > Player (the bag's grid, top left) and
+        /// Container (an open chest's grid, top right), clear of the store panel at the centre, and
+        /// a close button that plays the GUI sound.</summary>
         private static void MakeInventoryGui()
         {
             var canvas = new GameObject("GUI", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
             var gui = Child("InventoryGui", canvas.transform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
             gui.SetActive(false);
             var root = Child("root", gui.transform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
-            var player = Child("Player", root.transform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0, 200), new Vector2(620, 320));
+            var player = Child("Player", root.transform, Vector2.up, Vector2.up, new Vector2(305, -250), new Vector2(600, 320));
             player.AddComponent<Image>();
             Child("PlayerGrid", player.transform, Vector2.zero, Vector2.one, new Vector2(20, -20), new Vector2(-40, -40)).AddComponent<InventoryGrid>();
             var close = Child("Close", player.transform, Vector2.one, Vector2.one, new Vector2(-30, -30), new Vector2(40, 40));
             close.AddComponent<Image>();
             close.AddComponent<Button>();
             close.AddComponent<ButtonSfx>().m_sfxPrefab = Prefabs.transform.Find("sfx_gui_button").gameObject;
-            var container = Child("Container", root.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0, -250), new Vector2(400, 260));
+            var container = Child("Container", root.transform, Vector2.one, Vector2.one, new Vector2(-305, -250), new Vector2(400, 260));
             container.AddComponent<Image>();
             Child("ContainerGrid", container.transform, Vector2.zero, Vector2.one, new Vector2(20, -20), new Vector2(-40, -40)).AddComponent<InventoryGrid>();
             gui.AddComponent<InventoryGui>();

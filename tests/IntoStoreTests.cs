@@ -114,9 +114,11 @@ namespace Tests
         {
             InBag("Wood", 20);
             var chest = Open(NewItem("Stone", 30));
+            UI.Show();
 
             Click(BagSlot(0), KeyCode.Mouse1, KeyCode.LeftControl);
             Click(ChestSlot(0), KeyCode.Mouse1, KeyCode.LeftControl);
+            Assert.Equal(2, Cells().Count);
 
             Assert.Empty(Player.GetInventory().GetAllItems());
             Assert.Empty(chest.GetInventory().GetAllItems());
