@@ -158,7 +158,14 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance != null && instance.m_root != null && instance.m_root.activeSelf;
 
-    private void Update() => UpdateGrids();
+    // An item held in the hand is let go once it has left both inventories, as the game does.
+    private void Update()
+    {
+        if (m_dragItem != null && !(Player.m_localPlayer?.GetInventory().ContainsItem(m_dragItem) ?? false)
+            && !(m_currentContainer != null && m_currentContainer.GetInventory().ContainsItem(m_dragItem)))
+            m_dragItem = null;
+        UpdateGrids();
+    }
 
     // Keeps the grids showing the bag and the open container.
     private void UpdateGrids()
