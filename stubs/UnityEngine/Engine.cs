@@ -74,19 +74,18 @@ namespace UnityEngine
         /// deactivated object's coroutines stop, as in Unity.</summary>
         internal static void ActiveChanged(GameObject go, bool nowActive)
         {
-            foreach (var g in Walk(go).ToList())
+            foreach (var b in go.m_components.OfType<Behaviour>().ToList())
             {
-                if (g.activeInHierarchy != nowActive) continue;
-                foreach (var b in g.m_components.OfType<Behaviour>().ToList())
+                if (nowActive) Wake(b);
+                else
                 {
-                    if (nowActive) Wake(b);
-                    else
-                    {
-                        if (b is MonoBehaviour mb) mb.StopAllCoroutines();
-                        if (b.m_enabled && b.m_awoken) Send(b, "OnDisable");
-                    }
+                    if (b is MonoBehaviour mb) mb.StopAllCoroutines();
+                    if (b.m_enabled && b.m_awoken) Send(b, "OnDisable");
                 }
             }
+            // Children that are inactive themselves don't change state.
+            foreach (var child in go.transform.m_children.ToList())
+                if (child.gameObject.m_activeSelf) ActiveChanged(child.gameObject, nowActive);
         }
 
         internal static void QueueDestroy(Object obj)
@@ -165,8 +164,13 @@ namespace UnityEngine
             foreach (var b in behaviours)
                 foreach (var co in b.m_coroutines.ToList())
                     if (!co.m_done && Time.frameCount >= co.m_resumeFrame && Time.time >= co.m_resumeAt - 1e-4f) Resume(co);
-            foreach (var obj in s_destroyQueue.ToList()) DestroyNow(obj);
-            s_destroyQueue.Clear();
+            // A Destroy asked for while destroying (from OnDestroy) runs in the same pass.
+            while (s_destroyQueue.Count > 0)
+            {
+                var obj = s_destroyQueue[0];
+                s_destroyQueue.RemoveAt(0);
+                DestroyNow(obj);
+            }
             Input.EndFrame();
         }
 

@@ -163,7 +163,7 @@ namespace UnityEngine.EventSystems
             var newChain = Chain(hit);
             foreach (var go in oldChain.Where(g => g != null && !newChain.Contains(g)))
                 ExecuteEvents.Execute<IPointerExitHandler>(go, h => h.OnPointerExit(enter));
-            foreach (var go in newChain.Where(g => !oldChain.Contains(g)).Reverse())
+            foreach (var go in newChain.Where(g => !oldChain.Contains(g)))
                 ExecuteEvents.Execute<IPointerEnterHandler>(go, h => h.OnPointerEnter(enter));
             m_hovered = hit;
 
