@@ -16,8 +16,6 @@ namespace Tests
             UI.AddItemFromPickup(NewItem("Wood", 12));
         }
 
-        private int StoreCount(string name) => Store.Where(s => s.SharedName == name).Sum(s => s.Stack);
-
         [Fact]
         public void RequirementsAreCountedAndTakenFromBagThenStore()
         {
@@ -26,8 +24,8 @@ namespace Tests
 
             Bag.RemoveItem("$item_wood", 10);
 
-            Assert.Equal(0, Bag.GetAllItems().Count(i => i.m_shared.m_name == "$item_wood"));
-            Assert.Equal(7, StoreCount("$item_wood"));
+            Assert.Equal(0, InBag("$item_wood"));
+            Assert.Equal(7, Stored("$item_wood"));
         }
 
         [Fact]
@@ -49,15 +47,15 @@ namespace Tests
         {
             BagWood5StoreWood12();
             Bag.RemoveItem("$item_wood", 3);
-            Assert.Equal(2, Bag.CountItems("$item_wood") - StoreCount("$item_wood"));
-            Assert.Equal(12, StoreCount("$item_wood"));
+            Assert.Equal(2, InBag("$item_wood"));
+            Assert.Equal(12, Stored("$item_wood"));
 
             UI.AddItemFromPickup(NewItem("SwordIron", 1));
             Store.Add(new CustomInventorySlot { PrefabName = "Stone", SharedName = "$item_stone", Stack = 4, Quality = 2 });
             Bag.RemoveItem("$item_sword_iron", 1);
             Bag.RemoveItem("$item_stone", 4);
-            Assert.Equal(1, StoreCount("$item_sword_iron"));
-            Assert.Equal(4, StoreCount("$item_stone"));
+            Assert.Equal(1, Stored("$item_sword_iron"));
+            Assert.Equal(4, Stored("$item_stone"));
         }
     }
 }

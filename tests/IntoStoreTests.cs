@@ -22,7 +22,7 @@ namespace Tests
         private static GameObject BagSlot(int x) => Slot("Player/PlayerGrid", x);
         private static GameObject ChestSlot(int x) => Slot("Container/ContainerGrid", x);
 
-        private ItemDrop.ItemData InBag(string prefab, int stack)
+        private ItemDrop.ItemData PutInBag(string prefab, int stack)
         {
             var item = NewItem(prefab, stack);
             Player.GetInventory().AddItem(item);
@@ -54,7 +54,7 @@ namespace Tests
         [Fact]
         public void PickupGoesToStoreMergingStackablesAndKeepingUniquesApart()
         {
-            InBag("Stone", 3);
+            PutInBag("Stone", 3);
             var wood = SpawnGroundItem("Wood", 10, Far);
             Assert.True(Player.Pickup(wood.gameObject));
             foreach (var (prefab, stack) in new[] { ("Wood", 5), ("SwordIron", 1), ("SwordIron", 1) })
@@ -90,14 +90,12 @@ namespace Tests
             Assert.Equal(4, Player.GetInventory().CountItems("$item_stone"));
             Assert.Empty(Store);
             Assert.Contains(Log, l => l.Contains("UI not ready, using vanilla pickup"));
-            // Lets the UI's retry give up here rather than build a panel in the next test's world.
-            Wait(10.5f);
         }
 
         [Fact]
         public void AutoPickupFillsTheStoreWhateverTheBagsRoomAndWeight()
         {
-            for (int i = 0; i < 32; i++) InBag("Stone", 50);
+            for (int i = 0; i < 32; i++) PutInBag("Stone", 50);
             Assert.False(Player.GetInventory().CanAddItem(NewItem("Wood", 10)));
             Assert.True(Player.GetInventory().GetTotalWeight() > Player.GetMaxCarryWeight());
 
@@ -112,7 +110,7 @@ namespace Tests
         [Fact]
         public void CtrlRightClickMovesTheStackFromBagAndChest()
         {
-            InBag("Wood", 20);
+            PutInBag("Wood", 20);
             var chest = Open(NewItem("Stone", 30));
             UI.Show();
 
@@ -133,7 +131,7 @@ namespace Tests
             try
             {
                 ResourceInventoryMod.HotkeyQuickMoveAll.Value = new KeyboardShortcut(KeyCode.G);
-                var berries = InBag("Raspberry", 5);
+                var berries = PutInBag("Raspberry", 5);
                 var chest = Open(NewItem("Stone", 30));
 
                 PointAt(Center(ChestSlot(0)));
@@ -160,8 +158,8 @@ namespace Tests
         [Fact]
         public void RightClickWithoutTheMoveAllModifiersStaysVanilla()
         {
-            var berries = InBag("Raspberry", 5);
-            var wood = InBag("Wood", 20);
+            var berries = PutInBag("Raspberry", 5);
+            var wood = PutInBag("Wood", 20);
             Open();
             Click(BagSlot(0), KeyCode.Mouse1);
             Click(BagSlot(1), KeyCode.Mouse1, KeyCode.LeftControl, KeyCode.LeftShift);
@@ -173,7 +171,7 @@ namespace Tests
         [Fact]
         public void CtrlXOpensTheQuantityDialogNearThePointerAndOkMovesTheChosenAmount()
         {
-            var wood = InBag("Wood", 13);
+            var wood = PutInBag("Wood", 13);
             Open();
             var pointer = Center(BagSlot(0));
             PointAt(pointer);
@@ -199,7 +197,7 @@ namespace Tests
         [Fact]
         public void QuantityDialogClosesWithoutMovingAnythingAndMovesADraggedItem()
         {
-            var wood = InBag("Wood", 13);
+            var wood = PutInBag("Wood", 13);
             var stone = NewItem("Stone", 9);
             var chest = Open(stone);
             PointAt(Center(ChestSlot(0)));
@@ -227,7 +225,7 @@ namespace Tests
             Click(BagSlot(0));
             PointAt(new Vector2(300f, 900f));
             dialog = CtrlX();
-            Assert.NotNull(dialog);
+            Assert.True((Center(DialogPart(dialog, "Panel")) - new Vector2(300f, 900f)).magnitude < 400f);
             Click(DialogPart(dialog, "Panel/OKButton"));
             Assert.Equal(13, Store.Single().Stack);
             Assert.Empty(Player.GetInventory().GetAllItems());
@@ -237,7 +235,7 @@ namespace Tests
         [Fact]
         public void BagTooltipEndsWithTheCurrentMoveHotkeysOtherTooltipsUnchanged()
         {
-            var wood = InBag("Wood", 13);
+            var wood = PutInBag("Wood", 13);
             Open();
             string vanilla = Localization.instance.Localize(wood.GetTooltip());
 

@@ -10,11 +10,6 @@ namespace Tests
     /// <summary>Jobs 12–18: a player over a cell of the open panel takes items out of the store.</summary>
     public class OutOfStoreTests : HostTest
     {
-        private int Bag(string shared) =>
-            Player.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == shared).Sum(i => i.m_stack);
-
-        private int Stored(string shared) => Store.Where(s => s.SharedName == shared).Sum(s => s.Stack);
-
         /// <summary>Puts stacks into the store, opens the inventory (unless a chest has) and the panel
         /// with the Items button, and returns the cell showing the first stack.</summary>
         private GameObject Open(params (string prefab, int stack)[] items)
@@ -72,7 +67,7 @@ namespace Tests
             var cell = Open(("Wood", 120));
             Click(cell, KeyCode.Mouse1);
             Assert.Equal(119, Stored("$item_wood"));
-            Assert.Equal(46, Bag("$item_wood"));
+            Assert.Equal(46, InBag("$item_wood"));
 
             Click(CellOf("Wood"), KeyCode.Mouse1, KeyCode.LeftShift);
             var dialog = Front("MoveAmountDialog");
@@ -121,7 +116,7 @@ namespace Tests
             Press(KeyCode.Space);
             Assert.Equal("$item_raspberries", Player.m_foods.Single().m_name);
             Assert.Equal(4, Stored("$item_raspberries"));
-            Assert.Equal(0, Bag("$item_raspberries"));
+            Assert.Equal(0, InBag("$item_raspberries"));
             Assert.Equal("4", Amount(cell));
         }
 
@@ -168,12 +163,12 @@ namespace Tests
             Assert.Equal(115, UI.testItems["$item_wood"]);
 
             UI.MoveItemToInventory("$item_wood", 5);
-            Assert.Equal(5, Bag("$item_wood"));
+            Assert.Equal(5, InBag("$item_wood"));
 
             var dialog = MoveAmountDialog.Create(null, "$item_wood", 30, UI);
             Slide(dialog.gameObject, 12);
             Press(KeyCode.Return);
-            Assert.Equal(17, Bag("$item_wood"));
+            Assert.Equal(17, InBag("$item_wood"));
         }
 
         [Fact]
@@ -193,7 +188,7 @@ namespace Tests
                 Assert.False(GUIManager.IsInputBlocked);
             }
             Assert.Equal(30, Stored("$item_wood"));
-            Assert.Equal(0, Bag("$item_wood"));
+            Assert.Equal(0, InBag("$item_wood"));
         }
 
         [Fact]
@@ -202,7 +197,7 @@ namespace Tests
             var sword = Open(("SwordIron", 1), ("Wood", 30));
             Click(sword, KeyCode.Mouse1, KeyCode.LeftShift);
             Assert.Null(Front("MoveAmountDialog"));
-            Assert.Equal(1, Bag("$item_sword_iron"));
+            Assert.Equal(1, InBag("$item_sword_iron"));
             Assert.Equal(0, Stored("$item_sword_iron"));
 
             FillBag("Stone");
@@ -212,7 +207,7 @@ namespace Tests
             Assert.Equal(2, Player.Messages.Count(m => m == "$msg_noroom"));
             Assert.Equal(30, Stored("$item_wood"));
             Assert.Equal(1, Stored("$item_sword_iron"));
-            Assert.Equal(0, Bag("$item_wood"));
+            Assert.Equal(0, InBag("$item_wood"));
         }
 
         [Fact]
@@ -243,7 +238,7 @@ namespace Tests
             PointAt(Center(CellOf("Raspberry")));
             Press(KeyCode.Space);
             Assert.Equal(1, Stored("$item_raspberries"));
-            Assert.Equal(0, Bag("$item_raspberries"));
+            Assert.Equal(0, InBag("$item_raspberries"));
 
             Player.m_foods.Clear();
             Press(KeyCode.Space);

@@ -118,6 +118,7 @@ namespace Tests
             Assert.InRange(count, 88, 96);
             Assert.Equal(0, count % 8);
             var first = SlotOf(Cells()[0]);
+            Assert.Equal(4, first.Quality);
 
             PointAt(Center(Cells()[10]));
             Input.SetScroll(new Vector2(0f, -1f));
@@ -305,9 +306,10 @@ namespace Tests
             {
                 ResourceInventoryMod.PanelScale.Value = 1.5f;
                 ResourceInventoryMod.PanelPositionX.Value = 100f;
+                ResourceInventoryMod.PanelPositionY.Value = -40f;
                 ResourceInventoryMod.ScrollSensitivity.Value = 800f;
                 Assert.Equal(Vector3.one * 1.5f, rect.localScale);
-                Assert.Equal(new Vector2(100f, 0f), rect.anchoredPosition);
+                Assert.Equal(new Vector2(100f, -40f), rect.anchoredPosition);
                 PointAt(Center(Cells()[0]));
                 Input.SetScroll(new Vector2(0f, -1f));
                 Frames();
@@ -321,6 +323,7 @@ namespace Tests
             {
                 ResourceInventoryMod.PanelScale.Value = 1f;
                 ResourceInventoryMod.PanelPositionX.Value = 0f;
+                ResourceInventoryMod.PanelPositionY.Value = 0f;
                 ResourceInventoryMod.ScrollSensitivity.Value = 500f;
             }
         }

@@ -15,7 +15,8 @@ namespace Tests
             Assert.Contains(boot, l => l.Contains("Harmony: патчи применены для 32 классов"));
             Assert.Contains(boot, l => l.Contains("Hotkey MoveOne=Mouse1 |") && l.Contains("UseConsumable=Space"));
             Assert.DoesNotContain(boot, l => l.StartsWith("[Error"));
-            Assert.True(boot.FindIndex(l => l.Contains("Loading [Jotunn")) < boot.FindIndex(l => l.Contains("Loading [Infinity inventory")));
+            int jotunn = boot.FindIndex(l => l.Contains("Loading [Jotunn"));
+            Assert.InRange(jotunn, 0, boot.FindIndex(l => l.Contains("Loading [Infinity inventory")) - 1);
 
             Assert.False(ResourceInventoryMod.AutoShowWithInventory.Value);
             Assert.Equal(1f, ResourceInventoryMod.PanelScale.Value);

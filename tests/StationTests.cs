@@ -34,10 +34,6 @@ namespace Tests
             Frames();
         }
 
-        private int Stored(string prefab) => Store.Where(s => s.PrefabName == prefab).Sum(s => s.Stack);
-
-        private int InBag(string prefab) => Player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
-
         private string LastMessage => Player.Messages.LastOrDefault();
 
         private void AssertNoErrors() => Assert.DoesNotContain(Log, l => l.StartsWith("[Error"));
@@ -82,13 +78,13 @@ namespace Tests
 
             Assert.True(smelter.OnAddFuel(null, Player, null));
             Assert.Equal(1f, Zdo(smelter).GetFloat(ZDOVars.s_fuel));
-            Assert.Equal(2, Stored("Coal"));
+            Assert.Equal(2, Stored("$item_coal"));
 
             Assert.True(smelter.OnAddOre(null, Player, NewItem("CopperOre", 1)));
             Assert.True(smelter.OnAddOre(null, Player, null));
             Assert.Equal(2, Zdo(smelter).GetInt(ZDOVars.s_queued));
             Assert.Equal("CopperOre", Zdo(smelter).GetString("item1"));
-            Assert.Equal(3, Stored("CopperOre"));
+            Assert.Equal(3, Stored("$item_copperore"));
             AssertNoErrors();
         }
 
@@ -104,13 +100,13 @@ namespace Tests
             Stash("Coal", 3);
             Player.GetInventory().AddItem(NewItem("Coal", 1));
             Assert.True(smelter.OnAddFuel(null, Player, null));
-            Assert.Equal(0, InBag("Coal"));
-            Assert.Equal(3, Stored("Coal"));
+            Assert.Equal(0, InBag("$item_coal"));
+            Assert.Equal(3, Stored("$item_coal"));
             Assert.True(smelter.OnAddFuel(null, Player, null));
             Assert.False(smelter.OnAddFuel(null, Player, null));
             Assert.Equal("$msg_itsfull", LastMessage);
             Assert.Equal(2f, Zdo(smelter).GetFloat(ZDOVars.s_fuel));
-            Assert.Equal(2, Stored("Coal"));
+            Assert.Equal(2, Stored("$item_coal"));
 
             Stash("Stone", 1);
             Assert.False(smelter.OnAddOre(null, Player, NewItem("Stone", 1)));
@@ -121,7 +117,7 @@ namespace Tests
             Assert.False(smelter.OnAddOre(null, Player, NewItem("CopperOre", 1)));
             Assert.Equal("$msg_itsfull", LastMessage);
             Assert.Equal(2, Zdo(smelter).GetInt(ZDOVars.s_queued));
-            Assert.Equal(3, Stored("CopperOre"));
+            Assert.Equal(3, Stored("$item_copperore"));
         }
 
         [Fact]
@@ -140,17 +136,17 @@ namespace Tests
             ResourceUI.PrioritizedItemForCooking = "$item_raspberries";
             Assert.True(cooker.OnAddFoodSwitch(cooker.m_addFoodSwitch, Player, null));
             Assert.Equal("Raspberry", Zdo(cooker).GetString("slot0"));
-            Assert.Equal(1, Stored("Raspberry"));
+            Assert.Equal(1, Stored("$item_raspberries"));
             Assert.Equal(0.4f, Player.SkillRaises[Skills.SkillType.Cooking]);
 
             Assert.True(cooker.OnAddFuelSwitch(cooker.m_addFuelSwitch, Player, null));
             Assert.Equal(1f, Zdo(cooker).GetFloat(ZDOVars.s_fuel));
-            Assert.Equal(1, Stored("Wood"));
+            Assert.Equal(1, Stored("$item_wood"));
 
             Zdo(cooker).Set("slot0", "CookedMeat");
             Assert.True(cooker.OnAddFoodSwitch(cooker.m_addFoodSwitch, Player, null));
             Assert.Equal("", Zdo(cooker).GetString("slot0"));
-            Assert.Equal(1, Stored("CookedMeat"));
+            Assert.Equal(1, Stored("$item_meat_cooked"));
             Assert.Equal("Picked up: $item_meat_cooked x1", LastMessage);
             Assert.Empty(Object.FindObjectsOfType<ItemDrop>());
             AssertNoErrors();
@@ -168,14 +164,14 @@ namespace Tests
             Assert.False(plain.Interact(Player, false, false));
             Assert.Equal("$msg_needfire", LastMessage);
             Assert.Equal("$item_meat_raw", ResourceUI.PrioritizedItemForCooking);
-            Assert.Equal(5, Stored("RawMeat"));
+            Assert.Equal(5, Stored("$item_meat_raw"));
 
             plain.m_fireLit = true;
             for (int i = 0; i < 3; i++) Assert.True(plain.Interact(Player, false, false));
             Assert.Equal("RawMeat", Zdo(plain).GetString("slot2"));
             Assert.False(plain.Interact(Player, false, false));
             Assert.Equal("$msg_nocookroom", LastMessage);
-            Assert.Equal(2, Stored("RawMeat"));
+            Assert.Equal(2, Stored("$item_meat_raw"));
             Assert.False(plain.CanUseItems(Player, null, false));
         }
 
@@ -198,8 +194,8 @@ namespace Tests
             Assert.True(cooker.OnInteract(Player));
             Input.SetKey(KeyCode.R, false);
             Assert.Equal("RawMeat", Zdo(cooker).GetString("slot0"));
-            Assert.Equal(0, InBag("RawMeat"));
-            Assert.Equal(3, Stored("RawMeat"));
+            Assert.Equal(0, InBag("$item_meat_raw"));
+            Assert.Equal(3, Stored("$item_meat_raw"));
         }
 
         [Fact]
@@ -209,12 +205,12 @@ namespace Tests
             Stash("MeadBaseTasty", 2);
             Assert.True(fermenter.Interact(Player, false, false));
             Assert.Equal("MeadBaseTasty", Zdo(fermenter).GetString(ZDOVars.s_content));
-            Assert.Equal(1, Stored("MeadBaseTasty"));
+            Assert.Equal(1, Stored("$item_mead_base_tasty"));
 
             var other = Fermenter();
             Assert.True(other.UseItem(Player, NewItem("MeadBaseTasty", 1)));
             Assert.Equal("MeadBaseTasty", Zdo(other).GetString(ZDOVars.s_content));
-            Assert.Equal(0, Stored("MeadBaseTasty"));
+            Assert.Equal(0, Stored("$item_mead_base_tasty"));
             AssertNoErrors();
         }
 
@@ -237,7 +233,7 @@ namespace Tests
             Assert.Equal("$msg_privatezone", LastMessage);
             Assert.False(fermenter.UseItem(Player, NewItem("MeadBaseTasty", 1)));
             Assert.Equal("", Zdo(fermenter).GetString(ZDOVars.s_content));
-            Assert.Equal(2, Stored("MeadBaseTasty"));
+            Assert.Equal(2, Stored("$item_mead_base_tasty"));
         }
 
         [Fact]
@@ -255,12 +251,12 @@ namespace Tests
             Assert.True(fire.UseItem(Player, NewItem("Wood", 1)));
             Assert.Equal(2f, Zdo(fire).GetFloat(ZDOVars.s_fuel));
             Assert.Equal("Adding Wood", LastMessage);
-            Assert.Equal(1, Stored("Wood"));
+            Assert.Equal(1, Stored("$item_wood"));
 
             Assert.True(fire.UseItem(Player, NewItem("Wood", 1)));
             Assert.Equal("You can't add more Wood", LastMessage);
             Assert.False(fire.CanUseItems(Player, false));
-            Assert.Equal(1, Stored("Wood"));
+            Assert.Equal(1, Stored("$item_wood"));
             AssertNoErrors();
         }
 
@@ -276,14 +272,14 @@ namespace Tests
             Zdo(fire).Set(ZDOVars.s_fuel, 1f);
             Assert.True(fire.UseItem(Player, NewItem("Fireworks", 1)));
             Assert.Equal("$msg_toofew $item_fireworks", LastMessage);
-            Assert.Equal(1, Stored("Fireworks"));
+            Assert.Equal(1, Stored("$item_fireworks"));
             Assert.Equal(0, fireworks.CreatedCount);
 
             Player.GetInventory().AddItem(NewItem("Fireworks", 1));
             Assert.True(fire.UseItem(Player, NewItem("Fireworks", 1)));
             Assert.Equal("Throwing Fireworks into the fire", LastMessage);
-            Assert.Equal(0, InBag("Fireworks"));
-            Assert.Equal(0, Stored("Fireworks"));
+            Assert.Equal(0, InBag("$item_fireworks"));
+            Assert.Equal(0, Stored("$item_fireworks"));
             Assert.Equal(1, fireworks.CreatedCount);
         }
     }

@@ -37,6 +37,10 @@ namespace Tests
         protected HostTest()
         {
             Input.ReleaseAll();
+            // A runner left waiting for a GUI (kept across scene loads) would build an old
+            // ResourceUI's panel in this world.
+            foreach (var runner in Object.FindObjectsOfType<ResourceUIRunner>())
+                if (runner.transform.parent == null) Object.Destroy(runner.gameObject);
             Engine.Step();
             ResourceInventoryMod.ResetUI();
             ResourceUI.PrioritizedItemForCooking = null;
@@ -46,6 +50,13 @@ namespace Tests
 
         protected static ResourceUI UI => ResourceInventoryMod.ResourceUI;
         protected static List<CustomInventorySlot> Store => UI.inventorySlots;
+
+        /// <summary>How many of an item (by shared name) the store holds.</summary>
+        protected static int Stored(string shared) => Store.Where(s => s.SharedName == shared).Sum(s => s.Stack);
+
+        /// <summary>How many of an item (by shared name) the bag itself holds.</summary>
+        protected int InBag(string shared) =>
+            Player.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == shared).Sum(i => i.m_stack);
 
         /// <summary>Log lines written since the test's world was made.</summary>
         protected List<string> Log => Debug.Lines.Skip(LogStart).ToList();
