@@ -1,5 +1,5 @@
 // Stand-in for BepInEx's plugin base and attributes (not the real BepInEx): a plugin is a
-// MonoBehaviour whose Config and Logger exist before its Awake runs, named after its BepInPlugin.
+// MonoBehaviour whose Config and Logger (named after its BepInPlugin) exist before its Awake runs.
 using System;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -34,7 +34,7 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         [Flags]
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { HardDependency = 1 }
 
         public string DependencyGUID { get; }
         public DependencyFlags Flags { get; }
@@ -54,7 +54,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var info = BepInPlugin.Of(GetType());
-            Config = new ConfigFile(info.GUID + ".cfg");
+            Config = new ConfigFile();
             Logger = new ManualLogSource(info.Name);
         }
     }

@@ -9,10 +9,6 @@ namespace BepInEx.Configuration
     {
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
 
-        public string ConfigFilePath { get; }
-
-        public ConfigFile(string configPath) { ConfigFilePath = configPath; }
-
         // Host side: an entry by section and key (null if not bound).
         public ConfigEntryBase this[string section, string key] =>
             entries.TryGetValue(new ConfigDefinition(section, key), out var entry) ? entry : null;
@@ -28,7 +24,7 @@ namespace BepInEx.Configuration
                 if (existing is ConfigEntry<T> same) return same;
                 throw new ArgumentException($"[{section}] {key} is already bound as {existing.SettingType.Name}");
             }
-            var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(defaultValue, configDescription);
             entries[definition] = entry;
             return entry;
         }
@@ -44,31 +40,22 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => HashCode.Combine(Section, Key);
-        public override string ToString() => Section + "." + Key;
     }
 
+    // The description text is not kept: nothing here reads it.
     public class ConfigDescription
     {
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
     }
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
@@ -76,7 +63,7 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("max is below min");
             MinValue = minValue;
@@ -89,26 +76,16 @@ namespace BepInEx.Configuration
             if (MaxValue.CompareTo(value) < 0) return MaxValue;
             return value;
         }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
     }
 
     public abstract class ConfigEntryBase
     {
-        public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
-        public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType,
-            object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(Type settingType, ConfigDescription description)
         {
-            ConfigFile = configFile;
-            Definition = definition;
             SettingType = settingType;
-            DefaultValue = defaultValue;
             Description = description ?? new ConfigDescription("");
         }
     }
@@ -119,8 +96,7 @@ namespace BepInEx.Configuration
 
         public event EventHandler SettingChanged;
 
-        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, typeof(T), defaultValue, description)
+        internal ConfigEntry(T defaultValue, ConfigDescription description) : base(typeof(T), description)
         {
             value = Clamp(defaultValue);
         }
@@ -136,8 +112,6 @@ namespace BepInEx.Configuration
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
-
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
 
         private T Clamp(T v) =>
             Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(v) : v;

@@ -9,8 +9,6 @@ namespace BepInEx.Configuration
 {
     public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
     {
-        public static readonly KeyboardShortcut Empty = new KeyboardShortcut(KeyCode.None);
-
         private static readonly KeyCode[] ModifierKeys =
         {
             KeyCode.LeftControl, KeyCode.RightControl, KeyCode.LeftShift,

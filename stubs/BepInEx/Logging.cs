@@ -11,8 +11,6 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public void LogInfo(object data) => Debug.Write(LogType.Log, SourceName, data?.ToString());
-        public void LogDebug(object data) => Debug.Write(LogType.Log, SourceName, data?.ToString());
-        public void LogWarning(object data) => Debug.Write(LogType.Warning, SourceName, data?.ToString());
         public void LogError(object data) => Debug.Write(LogType.Error, SourceName, data?.ToString());
     }
 }

@@ -51,14 +51,12 @@ public class Player : Humanoid
     public class Food
     {
         public string m_name;
-        public ItemDrop.ItemData m_item;
     }
 
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public List<Food> m_foods = new List<Food>();
     public float m_autoPickupRange = 2f;
     public float m_maxCarryWeight = 300f;
-    public bool m_enableAutoPickup = true;
 
     // Host side: shared names made known, and the total raised per skill.
     public readonly HashSet<string> KnownItems = new HashSet<string>();
@@ -79,7 +77,7 @@ public class Player : Humanoid
 
     private void Update()
     {
-        if (m_localPlayer == this && m_enableAutoPickup) AutoPickup(Time.deltaTime);
+        if (m_localPlayer == this) AutoPickup(Time.deltaTime);
     }
 
     // Picks up active ground items in range that fit in the bag and under the carry weight.
@@ -119,12 +117,9 @@ public class Player : Humanoid
     public bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item, bool checkWorldLevel = false)
     {
         if (!CanConsumeItem(item, checkWorldLevel)) return false;
-        var piece = inventory.ContainsItem(item) ? item : null;
-        if (piece == null)
-            foreach (var other in inventory.GetAllItems())
-                if (other.m_shared.m_name == item.m_shared.m_name) { piece = other; break; }
+        var piece = StationUtil.PieceOf(inventory, item);
         if (piece == null) return false;
-        m_foods.Add(new Food { m_name = item.m_shared.m_name, m_item = item.Clone() });
+        m_foods.Add(new Food { m_name = item.m_shared.m_name });
         inventory.RemoveItem(piece, 1);
         return true;
     }

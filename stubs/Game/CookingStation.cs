@@ -14,7 +14,6 @@ public class CookingStation : MonoBehaviour
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
-        public float m_cookTime = 10f;
     }
 
     public Switch m_addFoodSwitch;
@@ -22,10 +21,9 @@ public class CookingStation : MonoBehaviour
     public bool m_requireFire = true;
     public ItemDrop m_fuelItem;
     public int m_maxFuel = 10;
-    public bool m_useFuel;
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public ItemDrop m_overCookedItem;
-    // Host side: whether a fire burns under a station that uses no fuel of its own.
+    // Host side: whether a fire burns under the station.
     public bool m_fireLit = true;
 
     private ZNetView m_nview;
@@ -49,7 +47,7 @@ public class CookingStation : MonoBehaviour
 
     private ZDO Zdo => m_nview.GetZDO();
     private float GetFuel() => Zdo.GetFloat(ZDOVars.s_fuel);
-    private bool IsFireLit() => m_useFuel ? GetFuel() > 0f : m_fireLit;
+    private bool IsFireLit() => m_fireLit;
 
     private int GetFreeSlot()
     {
@@ -58,7 +56,7 @@ public class CookingStation : MonoBehaviour
         return -1;
     }
 
-    private bool IsItemAllowed(string itemName) => m_conversion.Any(c => c.m_from != null && c.m_from.gameObject.name == itemName);
+    private bool IsItemAllowed(string itemName) => m_conversion.Any(c => StationUtil.Matches(c.m_from, itemName));
 
     private GameObject GetDonePrefab(string itemName)
     {
@@ -75,8 +73,7 @@ public class CookingStation : MonoBehaviour
         return false;
     }
 
-    private ItemConversion GetConversion(ItemDrop.ItemData item) =>
-        m_conversion.FirstOrDefault(c => c.m_from != null && c.m_from.m_itemData.m_shared.m_name == item.m_shared.m_name);
+    private ItemConversion GetConversion(ItemDrop.ItemData item) => m_conversion.FirstOrDefault(c => StationUtil.Matches(c.m_from, item));
 
     private ItemDrop.ItemData FindCookableItem(Inventory inventory) => StationUtil.FindFirst(inventory, m_conversion.Select(c => c.m_from));
 
@@ -116,7 +113,7 @@ public class CookingStation : MonoBehaviour
             user.Message(MessageHud.MessageType.Center, "$msg_nocookroom");
             return false;
         }
-        var piece = user.GetInventory().ContainsItem(item) ? item : StationUtil.FindItem(user.GetInventory(), item.m_shared.m_name);
+        var piece = StationUtil.PieceOf(user.GetInventory(), item);
         if (piece == null) return false;
         user.GetInventory().RemoveItem(piece, 1);
         m_nview.InvokeRPC("RPC_AddItem", conversion.m_from.gameObject.name);

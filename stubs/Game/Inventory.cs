@@ -7,20 +7,15 @@ using UnityEngine;
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    private readonly string m_name;
     private readonly int m_width;
     private readonly int m_height;
 
-    public Action m_onChanged;
-
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
@@ -140,5 +135,6 @@ public class Inventory
         return weight;
     }
 
-    private void Changed() => m_onChanged?.Invoke();
+    // The game tells its listeners here; nothing listens in this stand-in (the plug-in calls it by name).
+    private void Changed() { }
 }

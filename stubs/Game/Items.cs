@@ -62,8 +62,6 @@ public class ItemDrop : MonoBehaviour
 
         public float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
 
-        public float GetMaxDurability() => GetMaxDurability(m_quality);
-
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
 
         // Unlocalized text: the description token plus quality, durability and weight lines.
@@ -101,8 +99,6 @@ public class ItemDrop : MonoBehaviour
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public float m_food;
-            public float m_foodStamina;
-            public float m_foodBurnTime;
         }
     }
 }
@@ -138,13 +134,6 @@ public class ObjectDB : MonoBehaviour
     {
         foreach (var prefab in m_items)
             if (prefab != null && prefab.name == name) return prefab;
-        return null;
-    }
-
-    public GameObject GetItemPrefab(int hash)
-    {
-        foreach (var prefab in m_items)
-            if (prefab != null && prefab.name.GetStableHashCode() == hash) return prefab;
         return null;
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for smaller game types (not the real Valheim): Game (logout and profile save),
-// Localization (a small token table), PrivateArea (wards), Switch, ButtonSfx and EffectList.
+// Localization (a small token table), PrivateArea (wards), Switch, ButtonSfx and EffectList. Also
+// StationUtil, this stand-in's own helpers for the stations and the player.
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 
@@ -54,15 +56,11 @@ public class Localization
         return s_token.Replace(text, m => m_words.TryGetValue(m.Value.Substring(1), out var word) ? word : m.Value);
     }
 
-    // Also fills "$1".."$n" (and "{0}".."{n-1}") with the localized words.
+    // Also fills "$1".."$n" with the localized words.
     public string Localize(string text, params string[] words)
     {
         string result = Localize(text);
-        for (int i = words.Length - 1; i >= 0; i--)
-        {
-            string word = Localize(words[i]);
-            result = result.Replace("$" + (i + 1), word).Replace("{" + i + "}", word);
-        }
+        for (int i = words.Length - 1; i >= 0; i--) result = result.Replace("$" + (i + 1), Localize(words[i]));
         return result;
     }
 }
@@ -105,4 +103,50 @@ public class EffectList
         CreatedCount++;
         return new GameObject[0];
     }
+}
+
+// Helpers the stations and the player share (not a game type).
+internal static class StationUtil
+{
+    // The station's view, added when the host didn't (the game's pieces always carry one).
+    public static ZNetView NView(MonoBehaviour station)
+    {
+        var nview = station.GetComponent<ZNetView>();
+        return nview != null ? nview : station.gameObject.AddComponent<ZNetView>();
+    }
+
+    // Vanilla fuel switch: one fuel from the bag, refused when wrong, full or missing.
+    public static bool AddFuel(Humanoid user, ItemDrop.ItemData item, ItemDrop fuelItem, float fuel, float maxFuel, ZNetView nview)
+    {
+        string fuelName = fuelItem.m_itemData.m_shared.m_name;
+        string refusal = item != null && item.m_shared.m_name != fuelName ? "$msg_wrongitem"
+            : fuel > maxFuel - 1 ? "$msg_itsfull"
+            : !user.GetInventory().HaveItem(fuelName) ? "$msg_donthaveany " + fuelName : null;
+        user.Message(MessageHud.MessageType.Center, refusal ?? "$msg_added " + fuelName);
+        if (refusal != null) return false;
+        user.GetInventory().RemoveItem(fuelName, 1);
+        nview.InvokeRPC("RPC_AddFuel");
+        return true;
+    }
+
+    // Whether a conversion's input prefab is the one named so (RPCs carry prefab names).
+    public static bool Matches(ItemDrop prefab, string prefabName) => prefab != null && prefab.gameObject.name == prefabName;
+
+    // Whether a conversion's input prefab makes the item (same shared name).
+    public static bool Matches(ItemDrop prefab, ItemDrop.ItemData item) => prefab != null && prefab.m_itemData.m_shared.m_name == item.m_shared.m_name;
+
+    // The bag's first item that is one of the given prefabs.
+    public static ItemDrop.ItemData FindFirst(Inventory inventory, IEnumerable<ItemDrop> prefabs) =>
+        prefabs.Where(p => p != null).Select(p => FindItem(inventory, p.m_itemData.m_shared.m_name)).FirstOrDefault(i => i != null);
+
+    public static ItemDrop.ItemData FindItem(Inventory inventory, string sharedName)
+    {
+        foreach (var item in inventory.GetAllItems())
+            if (item.m_shared.m_name == sharedName) return item;
+        return null;
+    }
+
+    // The item itself if it is in the inventory, else the inventory's first item of its name.
+    public static ItemDrop.ItemData PieceOf(Inventory inventory, ItemDrop.ItemData item) =>
+        inventory.ContainsItem(item) ? item : FindItem(inventory, item.m_shared.m_name);
 }

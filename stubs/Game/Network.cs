@@ -31,15 +31,6 @@ public static class ZDOVars
 public struct ZDOID
 {
     public static readonly ZDOID None = default;
-
-    public long UserID;
-    public uint ID;
-
-    public ZDOID(long userID, uint id)
-    {
-        UserID = userID;
-        ID = id;
-    }
 }
 
 // Values kept per type, by the stable hash of their name.
@@ -61,8 +52,6 @@ public class ZDO
     public void Set(int hash, int value) => m_ints[hash] = value;
     public void Set(int hash, string value) => m_strings[hash] = value;
 
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);

@@ -6,41 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-internal static class StationUtil
-{
-    // The station's view, added when the host didn't (the game's pieces always carry one).
-    public static ZNetView NView(MonoBehaviour station)
-    {
-        var nview = station.GetComponent<ZNetView>();
-        return nview != null ? nview : station.gameObject.AddComponent<ZNetView>();
-    }
-
-    // Vanilla fuel switch: one fuel from the bag, refused when wrong, full or missing.
-    public static bool AddFuel(Humanoid user, ItemDrop.ItemData item, ItemDrop fuelItem, float fuel, float maxFuel, ZNetView nview)
-    {
-        string fuelName = fuelItem.m_itemData.m_shared.m_name;
-        string refusal = item != null && item.m_shared.m_name != fuelName ? "$msg_wrongitem"
-            : fuel > maxFuel - 1 ? "$msg_itsfull"
-            : !user.GetInventory().HaveItem(fuelName) ? "$msg_donthaveany " + fuelName : null;
-        user.Message(MessageHud.MessageType.Center, refusal ?? "$msg_added " + fuelName);
-        if (refusal != null) return false;
-        user.GetInventory().RemoveItem(fuelName, 1);
-        nview.InvokeRPC("RPC_AddFuel");
-        return true;
-    }
-
-    // The bag's first item that is one of the given prefabs.
-    public static ItemDrop.ItemData FindFirst(Inventory inventory, IEnumerable<ItemDrop> prefabs) =>
-        prefabs.Where(p => p != null).Select(p => FindItem(inventory, p.m_itemData.m_shared.m_name)).FirstOrDefault(i => i != null);
-
-    public static ItemDrop.ItemData FindItem(Inventory inventory, string sharedName)
-    {
-        foreach (var item in inventory.GetAllItems())
-            if (item.m_shared.m_name == sharedName) return item;
-        return null;
-    }
-}
-
 public class Smelter : MonoBehaviour
 {
     [Serializable]
@@ -66,10 +31,9 @@ public class Smelter : MonoBehaviour
 
     private int GetQueueSize() => m_nview.GetZDO().GetInt(ZDOVars.s_queued);
 
-    private bool IsItemAllowed(string itemName) => m_conversion.Any(c => c.m_from != null && c.m_from.gameObject.name == itemName);
+    private bool IsItemAllowed(string itemName) => m_conversion.Any(c => StationUtil.Matches(c.m_from, itemName));
 
-    private ItemConversion GetConversion(ItemDrop.ItemData item) =>
-        m_conversion.FirstOrDefault(c => c.m_from != null && c.m_from.m_itemData.m_shared.m_name == item.m_shared.m_name);
+    private ItemConversion GetConversion(ItemDrop.ItemData item) => m_conversion.FirstOrDefault(c => StationUtil.Matches(c.m_from, item));
 
     private ItemDrop.ItemData FindCookableItem(Inventory inventory) => StationUtil.FindFirst(inventory, m_conversion.Select(c => c.m_from));
 
@@ -97,7 +61,7 @@ public class Smelter : MonoBehaviour
             user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
             return false;
         }
-        if (!user.GetInventory().ContainsItem(item)) item = StationUtil.FindItem(user.GetInventory(), item.m_shared.m_name);
+        item = StationUtil.PieceOf(user.GetInventory(), item);
         if (item == null) return false;
         user.Message(MessageHud.MessageType.Center, "$msg_added " + item.m_shared.m_name);
         user.GetInventory().RemoveItem(item, 1);
@@ -131,7 +95,6 @@ public class Fermenter : MonoBehaviour
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
-        public int m_producedItems = 6;
     }
 
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
@@ -147,17 +110,11 @@ public class Fermenter : MonoBehaviour
     // The world can't be probed here: m_hasRoof and m_exposed stay as set.
     private void UpdateCover(float dt, bool forceUpdate) { }
 
-    private bool IsItemAllowed(string itemName) => m_conversion.Any(c => c.m_from != null && c.m_from.gameObject.name == itemName);
+    private bool IsItemAllowed(string itemName) => m_conversion.Any(c => StationUtil.Matches(c.m_from, itemName));
 
     private ItemDrop.ItemData FindCookableItem(Inventory inventory) => StationUtil.FindFirst(inventory, m_conversion.Select(c => c.m_from));
 
-    private string PrefabNameOf(ItemDrop.ItemData item)
-    {
-        foreach (var conversion in m_conversion)
-            if (conversion.m_from != null && conversion.m_from.m_itemData.m_shared.m_name == item.m_shared.m_name)
-                return conversion.m_from.gameObject.name;
-        return null;
-    }
+    private string PrefabNameOf(ItemDrop.ItemData item) => m_conversion.FirstOrDefault(c => StationUtil.Matches(c.m_from, item))?.m_from.gameObject.name;
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
@@ -195,7 +152,7 @@ public class Fermenter : MonoBehaviour
     {
         string prefabName = PrefabNameOf(item);
         if (prefabName == null) return false;
-        var piece = user.GetInventory().ContainsItem(item) ? item : StationUtil.FindItem(user.GetInventory(), item.m_shared.m_name);
+        var piece = StationUtil.PieceOf(user.GetInventory(), item);
         if (piece == null) return false;
         user.Message(MessageHud.MessageType.Center, "$msg_added " + item.m_shared.m_name);
         user.GetInventory().RemoveItem(piece, 1);

@@ -5,12 +5,8 @@ using UnityEngine.EventSystems;
 
 namespace Jotunn.GUI
 {
-    public class DragWindowCntrl : MonoBehaviour, IBeginDragHandler, IDragHandler
+    public class DragWindowCntrl : MonoBehaviour, IDragHandler
     {
-        public void OnBeginDrag(PointerEventData eventData)
-        {
-        }
-
         public void OnDrag(PointerEventData eventData)
         {
             var rect = GetComponent<RectTransform>();

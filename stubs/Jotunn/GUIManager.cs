@@ -1,4 +1,4 @@
-// Stand-in for Jotunn's GUIManager (not the real Jotunn): the custom GUI canvases made when the
+// Stand-in for Jotunn's GUIManager (not the real Jotunn): the custom GUI front canvas made when the
 // game scene "main" loads, blank named sprites for missing art, a font, colors, and input blocking.
 using System.Collections.Generic;
 using TMPro;
@@ -12,7 +12,6 @@ namespace Jotunn.Managers
     {
         public static GUIManager Instance { get; private set; }
         public static GameObject CustomGUIFront { get; private set; }
-        public static GameObject CustomGUIBack { get; private set; }
 
         // Host side: the state last set by BlockInput.
         public static bool IsInputBlocked { get; private set; }
@@ -40,29 +39,18 @@ namespace Jotunn.Managers
                 highlightedColor = Color.white,
                 pressedColor = new Color(0.54f, 0.56f, 0.56f, 1f),
                 selectedColor = Color.white,
-                disabledColor = new Color(0.57f, 0.57f, 0.57f, 0.5f),
-                colorMultiplier = 1f,
-                fadeDuration = 0.1f
+                disabledColor = new Color(0.57f, 0.57f, 0.57f, 0.5f)
             };
         }
 
+        // The front canvas: a full-screen overlay canvas (the default render mode; the engine sizes a
+        // root canvas to the screen), a root object of the game scene.
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
-            if (scene.name != "main") return;
-            if (CustomGUIFront == null) CustomGUIFront = CreateCanvas("CustomGUIFront", scene, 30000);
-            if (CustomGUIBack == null) CustomGUIBack = CreateCanvas("CustomGUIBack", scene, 1);
-        }
-
-        // A full-screen overlay canvas (the engine sizes a root canvas to the screen), a root object
-        // of the given scene.
-        private static GameObject CreateCanvas(string name, Scene scene, int sortingOrder)
-        {
-            var go = new GameObject(name, typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
-            SceneManager.MoveGameObjectToScene(go, scene);
-            var canvas = go.GetComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.sortingOrder = sortingOrder;
-            return go;
+            if (scene.name != "main" || CustomGUIFront != null) return;
+            CustomGUIFront = new GameObject("CustomGUIFront", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
+            SceneManager.MoveGameObjectToScene(CustomGUIFront, scene);
+            CustomGUIFront.GetComponent<Canvas>().sortingOrder = 30000;
         }
 
         // Missing art: a blank sprite with the asked name, one per name.

@@ -15,7 +15,6 @@ namespace UnityEngine.Events
 
         protected void Add(Delegate call) { if (call != null) m_calls.Add(call); }
         protected void Remove(Delegate call) => m_calls.Remove(call);
-        public void RemoveAllListeners() => m_calls.Clear();
 
         // A snapshot, so a listener may add or remove listeners while the event runs.
         protected Delegate[] Calls => m_calls.ToArray();
@@ -24,7 +23,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => Add(call);
-        public void RemoveListener(UnityAction call) => Remove(call);
         public void Invoke() { foreach (UnityAction c in Calls) c(); }
     }
 
@@ -33,12 +31,5 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0> call) => Add(call);
         public void RemoveListener(UnityAction<T0> call) => Remove(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> c in Calls) c(arg0); }
-    }
-
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call) => Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => Remove(call);
-        public void Invoke(T0 arg0, T1 arg1) { foreach (UnityAction<T0, T1> c in Calls) c(arg0, arg1); }
     }
 }

@@ -14,8 +14,6 @@ namespace UnityEngine.UI
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         public RectTransform rectTransform => GetComponent<RectTransform>();
-        public Canvas canvas => GetComponentInParent<Canvas>();
-        public virtual bool IsActive() => isActiveAndEnabled;
     }
 
     public abstract class MaskableGraphic : Graphic { }
@@ -43,10 +41,7 @@ namespace UnityEngine.UI
     }
 
     /// <summary>Marker: raycasts under it hit only inside its rect.</summary>
-    public class RectMask2D : UIBehaviour
-    {
-        public RectTransform rectTransform => GetComponent<RectTransform>();
-    }
+    public class RectMask2D : UIBehaviour { }
 
     public class GraphicRaycaster : UIBehaviour { }
 

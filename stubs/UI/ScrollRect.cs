@@ -21,7 +21,7 @@ namespace UnityEngine.UI
         [SerializeField] private MovementType m_MovementType = MovementType.Elastic;
         [SerializeField] private float m_ScrollSensitivity = 1f;
         [SerializeField] private Scrollbar m_VerticalScrollbar;
-        private ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
+        private readonly ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
         private Vector2 m_LastPosition;
         private bool m_Settle;
 
@@ -31,7 +31,7 @@ namespace UnityEngine.UI
         public bool vertical { get => m_Vertical; set => m_Vertical = value; }
         public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
         public float scrollSensitivity { get => m_ScrollSensitivity; set => m_ScrollSensitivity = value; }
-        public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public ScrollRectEvent onValueChanged => m_OnValueChanged;
 
         public Scrollbar verticalScrollbar
         {
@@ -58,8 +58,6 @@ namespace UnityEngine.UI
             }
             set => MoveTo((1f - Mathf.Clamp01(value)) * Range);
         }
-
-        public virtual bool IsActive() => isActiveAndEnabled;
 
         private void SetVerticalNormalizedPosition(float value) => verticalNormalizedPosition = value;
 

@@ -15,13 +15,13 @@ namespace UnityEngine.UI
         [SerializeField] private RectTransform m_HandleRect;
         [SerializeField] private float m_Value;
         [SerializeField] private float m_Size = 0.2f;
-        private ScrollEvent m_OnValueChanged = new ScrollEvent();
+        private readonly ScrollEvent m_OnValueChanged = new ScrollEvent();
 
         public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
         public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateVisuals(); } }
         public float value { get => m_Value; set => Set(value, true); }
         public float size { get => m_Size; set { m_Size = Mathf.Clamp01(value); UpdateVisuals(); } }
-        public ScrollEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public ScrollEvent onValueChanged => m_OnValueChanged;
 
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 

@@ -1,6 +1,7 @@
 // Stand-in for Unity's UnityEngine.UI selectables (not the real UnityEngine): ColorBlock, Selectable
-// (interactable, transition settings, selection through the EventSystem) and Button, whose onClick
-// runs on a left click when it is active and interactable. Colour transitions are kept, not shown.
+// (interactable unless a CanvasGroup turns interaction off, transition settings, selection through
+// the EventSystem) and Button, whose onClick runs on a left click when it is active and interactable.
+// Colour transitions are kept, not shown.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -13,8 +14,6 @@ namespace UnityEngine.UI
         public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
         public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
-        public float fadeDuration { get; set; }
 
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
@@ -22,9 +21,7 @@ namespace UnityEngine.UI
             highlightedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
             pressedColor = new Color(0.78f, 0.78f, 0.78f, 1f),
             selectedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
-            disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f
+            disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f)
         };
     }
 
@@ -32,28 +29,21 @@ namespace UnityEngine.UI
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
 
-        [SerializeField] private bool m_Interactable = true;
         [SerializeField] private Transition m_Transition = Transition.ColorTint;
         [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
         [SerializeField] private Graphic m_TargetGraphic;
 
-        public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         public Transition transition { get => m_Transition; set => m_Transition = value; }
         public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
         public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
 
-        public virtual bool IsActive() => isActiveAndEnabled;
-
-        /// <summary>Interactable itself and under no CanvasGroup that turns interaction off.</summary>
+        /// <summary>Under no CanvasGroup that turns interaction off.</summary>
         public virtual bool IsInteractable()
         {
-            if (!m_Interactable) return false;
             for (var t = transform; t != null; t = t.parent)
             {
                 var group = t.GetComponent<CanvasGroup>();
-                if (group == null || !group.enabled) continue;
-                if (!group.interactable) return false;
-                if (group.ignoreParentGroups) break;
+                if (group != null && group.enabled && !group.interactable) return false;
             }
             return true;
         }
@@ -87,9 +77,9 @@ namespace UnityEngine.UI
     {
         public class ButtonClickedEvent : UnityEvent { }
 
-        private ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
+        private readonly ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
 
-        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
+        public ButtonClickedEvent onClick => m_OnClick;
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {

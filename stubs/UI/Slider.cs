@@ -17,28 +17,26 @@ namespace UnityEngine.UI
         [SerializeField] private float m_Value;
         [SerializeField] private RectTransform m_FillRect;
         [SerializeField] private RectTransform m_HandleRect;
-        private SliderEvent m_OnValueChanged = new SliderEvent();
+        private readonly SliderEvent m_OnValueChanged = new SliderEvent();
 
-        public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value, true); UpdateVisuals(); } }
-        public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value, true); UpdateVisuals(); } }
-        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value, true); UpdateVisuals(); } }
-        public virtual float value { get => m_Value; set => Set(value, true); }
+        public float minValue { get => m_MinValue; set { m_MinValue = value; Set(m_Value); UpdateVisuals(); } }
+        public float maxValue { get => m_MaxValue; set { m_MaxValue = value; Set(m_Value); UpdateVisuals(); } }
+        public bool wholeNumbers { get => m_WholeNumbers; set { m_WholeNumbers = value; Set(m_Value); UpdateVisuals(); } }
+        public virtual float value { get => m_Value; set => Set(value); }
         public RectTransform fillRect { get => m_FillRect; set { m_FillRect = value; UpdateVisuals(); } }
         public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateVisuals(); } }
-        public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
+        public SliderEvent onValueChanged => m_OnValueChanged;
 
         private float Normalized => Mathf.InverseLerp(m_MinValue, m_MaxValue, m_Value);
 
-        private void Set(float input, bool notify)
+        private void Set(float input)
         {
             float v = Mathf.Clamp(input, m_MinValue, m_MaxValue);
             if (m_WholeNumbers) v = Mathf.Round(v);
             if (v == m_Value) return;
             m_Value = v;
             UpdateVisuals();
-            if (notify) m_OnValueChanged.Invoke(v);
+            m_OnValueChanged.Invoke(v);
         }
 
         private void UpdateVisuals()

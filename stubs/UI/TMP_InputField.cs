@@ -30,17 +30,17 @@ namespace TMPro
         [SerializeField] private bool m_CustomCaretColor;
         [SerializeField] private Color m_CaretColor = new Color(0.2f, 0.2f, 0.2f, 1f);
         [SerializeField] private Color m_SelectionColor = new Color(0.66f, 0.81f, 1f, 0.75f);
-        private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
-        private SelectionEvent m_OnSelect = new SelectionEvent();
-        private SelectionEvent m_OnDeselect = new SelectionEvent();
+        private readonly OnChangeEvent m_OnValueChanged = new OnChangeEvent();
+        private readonly SelectionEvent m_OnSelect = new SelectionEvent();
+        private readonly SelectionEvent m_OnDeselect = new SelectionEvent();
         private bool m_Focused;
         private int m_CaretPosition;
 
         public string text { get => m_Text; set => SetText(value, true); }
         public bool isFocused => m_Focused;
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public SelectionEvent onSelect { get => m_OnSelect; set => m_OnSelect = value; }
-        public SelectionEvent onDeselect { get => m_OnDeselect; set => m_OnDeselect = value; }
+        public OnChangeEvent onValueChanged => m_OnValueChanged;
+        public SelectionEvent onSelect => m_OnSelect;
+        public SelectionEvent onDeselect => m_OnDeselect;
         public RectTransform textViewport { get => m_TextViewport; set => m_TextViewport = value; }
         public TMP_Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's assets and built-in components (not the real UnityEngine): textures
 // and sprites hold sizes only (nothing is drawn), canvases and canvas groups carry the settings the
-// EventSystem stand-in reads, the animator keeps its parameters, and physics hits nothing.
-using System.Collections.Generic;
+// EventSystem stand-in reads, the animator takes its parameters (nothing is animated), and physics
+// hits nothing.
 
 namespace UnityEngine
 {
@@ -23,11 +23,9 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot };
+            new Sprite { texture = texture };
     }
 
     public class Material : Object { }
@@ -43,12 +41,10 @@ namespace UnityEngine
 
     public sealed class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
-        public Camera worldCamera { get; set; }
+        public RenderMode renderMode { get; } = RenderMode.ScreenSpaceOverlay;
+        public Camera worldCamera { get; }
         public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public static void ForceUpdateCanvases() { }
     }
 
@@ -57,23 +53,20 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public class Animator : Behaviour
     {
-        private readonly Dictionary<string, object> m_parameters = new Dictionary<string, object>();
-        public void SetBool(string name, bool value) => m_parameters[name] = value;
-        public void SetFloat(string name, float value) => m_parameters[name] = value;
-        public bool GetBool(string name) => m_parameters.TryGetValue(name, out var v) && (bool)v;
-        public float GetFloat(string name) => m_parameters.TryGetValue(name, out var v) ? (float)v : 0f;
+        // Nothing is animated here.
+        public void SetBool(string name, bool value) { }
+        public void SetFloat(string name, float value) { }
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
     public struct RaycastHit
     {
-        public Vector3 point { get; set; }
+        public Vector3 point { get; }
     }
 
     public static class Physics

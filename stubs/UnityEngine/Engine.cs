@@ -1,8 +1,8 @@
 // Stand-in for the Unity engine's player loop and services (not the real UnityEngine). Engine is the
 // host side that Unity has no API for: it steps frames (Time advances, the EventSystem delivers
 // pointer events, Start/Update run by name, coroutines resume, deferred Destroy runs, per-frame input
-// is cleared). Time, Input (set from the host), Screen, Debug (one log sink), Application, Resources
-// and SceneManager are here too.
+// is cleared). Time, Input (set from the host), Screen, Debug (one log sink), Resources and
+// SceneManager are here too.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,7 +22,7 @@ namespace UnityEngine
 
         internal static void Register(GameObject go) => s_all.Add(go);
 
-        internal static IEnumerable<GameObject> AllGameObjects() => s_all.Where(g => !g.m_destroyed).ToList();
+        internal static IEnumerable<GameObject> AllGameObjects() => s_all.ToList();
 
         /// <summary>The object and its descendants, depth first in sibling order.</summary>
         internal static IEnumerable<GameObject> Walk(GameObject go)
@@ -33,7 +33,7 @@ namespace UnityEngine
         }
 
         /// <summary>Scene roots in creation order.</summary>
-        internal static IEnumerable<GameObject> Roots() => s_all.Where(g => !g.m_destroyed && g.transform.m_parent == null).ToList();
+        internal static IEnumerable<GameObject> Roots() => s_all.Where(g => g.transform.m_parent == null).ToList();
 
         /// <summary>Calls a Unity message by name (private ones too); an exception is logged as an error.</summary>
         internal static void Send(Component c, string message)
@@ -192,8 +192,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static int frameCount { get; internal set; }
-        public static float unscaledTime => time;
-        public static float realtimeSinceStartup => time;
     }
 
     public enum KeyCode
@@ -207,11 +205,8 @@ namespace UnityEngine
         Mouse0, Mouse1, Mouse2, Mouse3, Mouse4
     }
 
-    public enum EventType { KeyDown, KeyUp }
-
     public class Event
     {
-        public EventType type = EventType.KeyDown;
         public KeyCode keyCode;
         public char character;
     }
@@ -222,7 +217,6 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
 
         public static Vector3 mousePosition { get; private set; }
         public static Vector2 mouseScrollDelta { get; private set; }
@@ -230,18 +224,12 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
 
         // Host side.
         public static void SetKey(KeyCode key, bool held)
         {
             if (held && s_held.Add(key)) s_down.Add(key);
-            if (!held && s_held.Remove(key)) s_up.Add(key);
+            if (!held) s_held.Remove(key);
         }
 
         public static void SetMousePosition(Vector2 screenPixels) => mousePosition = screenPixels;
@@ -257,7 +245,6 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             s_down.Clear();
-            s_up.Clear();
             mouseScrollDelta = Vector2.zero;
             inputString = "";
         }
@@ -270,14 +257,6 @@ namespace UnityEngine
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
-
-    public static class Application
-    {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        public static bool isPlaying => true;
-        internal static void Raise(string message, LogType type) => logMessageReceived?.Invoke(message, "", type);
-    }
 
     public static class Debug
     {
@@ -293,7 +272,6 @@ namespace UnityEngine
             string line = $"[{level}:{source,10}] {message}";
             lock (Lines) Lines.Add(line);
             if (Echo) Console.WriteLine(line);
-            Application.Raise(message, type);
         }
 
         public static void Log(object message) => Write(LogType.Log, "Unity Log", message?.ToString());
@@ -322,9 +300,6 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        private static Scene s_active;
-
-        public static Scene GetActiveScene() => s_active;
 
         /// <summary>There is one scene at a time here, so a root object is already in it.</summary>
         public static void MoveGameObjectToScene(GameObject go, Scene scene) { }
@@ -335,8 +310,7 @@ namespace UnityEngine.SceneManagement
 
         internal static void SetActive(string sceneName)
         {
-            s_active = new Scene { name = sceneName };
-            sceneLoaded?.Invoke(s_active, LoadSceneMode.Single);
+            sceneLoaded?.Invoke(new Scene { name = sceneName }, LoadSceneMode.Single);
         }
     }
 }

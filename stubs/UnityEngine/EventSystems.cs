@@ -23,36 +23,24 @@ namespace UnityEngine.EventSystems
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
 
-    public class UIBehaviour : MonoBehaviour { }
-
-    public abstract class AbstractEventData
+    public class UIBehaviour : MonoBehaviour
     {
-        public bool used { get; private set; }
-        public void Use() => used = true;
+        public virtual bool IsActive() => isActiveAndEnabled;
     }
 
-    public class BaseEventData : AbstractEventData
-    {
-        public BaseEventData(EventSystem eventSystem) { this.eventSystem = eventSystem; }
-        public EventSystem eventSystem { get; }
-        public GameObject selectedObject => eventSystem?.currentSelectedGameObject;
-    }
+    public class BaseEventData { }
 
     public class PointerEventData : BaseEventData
     {
         public enum InputButton { Left, Right, Middle }
 
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
         public Vector2 scrollDelta { get; set; }
-        public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
         public bool dragging { get; set; }
-        public int clickCount { get; set; }
     }
 
     public static class ExecuteEvents
@@ -111,7 +99,7 @@ namespace UnityEngine.EventSystems
             if (m_selected == selected) return;
             var old = m_selected;
             m_selected = selected;
-            var data = new BaseEventData(this);
+            var data = new BaseEventData();
             ExecuteEvents.Execute<IDeselectHandler>(old, h => h.OnDeselect(data));
             ExecuteEvents.Execute<ISelectHandler>(selected, h => h.OnSelect(data));
         }
@@ -158,7 +146,7 @@ namespace UnityEngine.EventSystems
             m_lastPosition = pos;
             var hit = RaycastTop(pos);
 
-            var enter = new PointerEventData(this) { position = pos, delta = delta, pointerEnter = hit };
+            var enter = new PointerEventData { position = pos, delta = delta };
             var oldChain = Chain(m_hovered);
             var newChain = Chain(hit);
             foreach (var go in oldChain.Where(g => g != null && !newChain.Contains(g)))
@@ -172,7 +160,7 @@ namespace UnityEngine.EventSystems
                 var key = KeyCode.Mouse0 + (int)button;
                 if (Input.GetKeyDown(key))
                 {
-                    var data = new PointerEventData(this) { button = button, position = pos, pressPosition = pos };
+                    var data = new PointerEventData { button = button, position = pos };
                     if (button == PointerEventData.InputButton.Left)
                         SetSelectedGameObject(ExecuteEvents.GetEventHandler<ISelectHandler>(hit));
                     data.pointerPress = ExecuteEvents.ExecuteHierarchy<IPointerDownHandler>(hit, h => h.OnPointerDown(data))
@@ -194,16 +182,13 @@ namespace UnityEngine.EventSystems
                     ExecuteEvents.Execute<IDragHandler>(press.pointerDrag, h => h.OnDrag(press));
                 }
 
-                if (Input.GetKeyUp(key) || !Input.GetKey(key))
+                if (!Input.GetKey(key))
                 {
                     m_presses.Remove(button);
                     ExecuteEvents.Execute<IPointerUpHandler>(press.pointerPress, h => h.OnPointerUp(press));
                     var click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit);
                     if (!press.dragging && click != null && click == press.pointerPress)
-                    {
-                        press.clickCount = 1;
                         ExecuteEvents.Execute<IPointerClickHandler>(click, h => h.OnPointerClick(press));
-                    }
                     if (press.dragging)
                         ExecuteEvents.Execute<IEndDragHandler>(press.pointerDrag, h => h.OnEndDrag(press));
                 }
@@ -211,7 +196,7 @@ namespace UnityEngine.EventSystems
 
             if (Input.mouseScrollDelta != Vector2.zero)
             {
-                var data = new PointerEventData(this) { position = pos, scrollDelta = Input.mouseScrollDelta };
+                var data = new PointerEventData { position = pos, scrollDelta = Input.mouseScrollDelta };
                 ExecuteEvents.ExecuteHierarchy<IScrollHandler>(hit, h => h.OnScroll(data));
             }
         }

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine's object model (not the real UnityEngine): objects that equal null
 // once destroyed, GameObjects with components and active state, behaviours whose messages
 // (Awake, OnEnable, Start, Update, OnDisable, OnDestroy) are called by name, coroutines, Instantiate
-// and the Find calls. The frame loop that drives them is in Engine.cs.
+// and FindObjectsOfType. The frame loop that drives them is in Engine.cs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,12 +21,10 @@ namespace UnityEngine
         private string m_name = "";
 
         public virtual string name { get => m_name; set => m_name = value; }
-        public int GetInstanceID() => m_id;
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_destroyed;
         public static bool operator ==(Object a, Object b) => IsNull(a) || IsNull(b) ? IsNull(a) && IsNull(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object o) => o is Object other ? this == other : o == null && IsNull(this);
         public override int GetHashCode() => m_id;
         public override string ToString() => name;
@@ -41,21 +39,19 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject.m_dontDestroyOnLoad = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        public static T Instantiate<T>(T original) where T : Object
         {
             var srcGo = original as GameObject ?? (original as Component).gameObject;
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-            var clone = Cloner.CloneTree(srcGo, parent, map);
+            var clone = Cloner.CloneTree(srcGo, map);
             clone.name = srcGo.name + "(Clone)";
             Engine.Activate(clone);
             return (T)map[original];
         }
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent = null) where T : Object
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            var result = Instantiate(original, parent, false);
+            var result = Instantiate(original);
             var t = (result as GameObject)?.transform ?? (result as Component).transform;
             t.position = position;
             t.rotation = rotation;
@@ -64,11 +60,7 @@ namespace UnityEngine
 
         /// <summary>Active scene objects only; prefabs kept under an inactive holder are skipped.</summary>
         public static T[] FindObjectsOfType<T>() where T : Object =>
-            Engine.AllGameObjects().Where(g => g.activeInHierarchy)
-                .SelectMany(g => typeof(T) == typeof(GameObject) ? new Object[] { g } : g.m_components.Cast<Object>())
-                .OfType<T>().ToArray();
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+            Engine.AllGameObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.m_components).OfType<T>().ToArray();
     }
 
     public sealed class GameObject : Object
@@ -77,7 +69,6 @@ namespace UnityEngine
         internal bool m_activeSelf = true;
         internal bool m_dontDestroyOnLoad;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, null) { }
 
         public GameObject(string name, params Type[] components)
@@ -93,12 +84,9 @@ namespace UnityEngine
                 if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
         }
 
-        public GameObject gameObject => this;
         public Transform transform => (Transform)m_components[0];
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
 
         public void SetActive(bool value)
         {
@@ -120,13 +108,8 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => m_components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => m_components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => m_components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-
-        public static GameObject Find(string name) =>
-            Engine.AllGameObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
     }
 
     public class Component : Object
@@ -135,10 +118,8 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject.transform;
         public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
-        public string tag => m_gameObject.tag;
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
@@ -224,8 +205,6 @@ namespace UnityEngine
             m_coroutines.Remove(routine);
         }
 
-        public void StopCoroutine(IEnumerator routine) => StopCoroutine(m_coroutines.FirstOrDefault(c => c.m_routine == routine));
-
         public void StopAllCoroutines()
         {
             foreach (var c in m_coroutines) c.m_done = true;
@@ -237,9 +216,9 @@ namespace UnityEngine
     /// tree pointed at their copies, plain data classes and collections copied deep.</summary>
     internal static class Cloner
     {
-        internal static GameObject CloneTree(GameObject src, Transform parent, Dictionary<object, object> map)
+        internal static GameObject CloneTree(GameObject src, Dictionary<object, object> map)
         {
-            var go = Build(src, parent, map);
+            var go = Build(src, null, map);
             foreach (var g in Engine.Walk(src).ToList())
                 foreach (var c in g.m_components.Skip(1))
                     CopyFields(c, (Component)map[c], map);
@@ -251,7 +230,6 @@ namespace UnityEngine
         {
             var go = src.transform is RectTransform ? new GameObject(src.name, typeof(RectTransform)) : new GameObject(src.name);
             go.m_activeSelf = false;
-            go.tag = src.tag;
             go.transform.SetParent(parent, false);
             go.transform.CopyFrom(src.transform);
             map[src] = go;

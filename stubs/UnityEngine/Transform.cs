@@ -3,7 +3,6 @@
 // overlay canvas (rect size = parent size x (anchorMax - anchorMin) + sizeDelta, the pivot placed at
 // anchoredPosition from the anchor point; a root canvas covers the screen, as Unity drives it).
 // Rotation is kept but not applied to UI points.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,23 +43,18 @@ namespace UnityEngine
             return new Vector3(Div(d.x, s.x), Div(d.y, s.y), Div(d.z, s.z));
         }
 
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
+        public Transform parent => m_parent;
         public Transform root => m_parent == null ? this : m_parent.root;
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
-
+        /// <summary>Every caller here passes worldPositionStays false: the local position is kept.</summary>
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             if (newParent == this) return;
             var go = gameObject;
             bool wasActive = go.activeInHierarchy;
-            var world = position;
             m_parent?.m_children.Remove(this);
             m_parent = newParent;
             newParent?.m_children.Add(this);
-            if (worldPositionStays) position = world;
             if (wasActive != go.activeInHierarchy) Engine.ActiveChanged(go, !wasActive);
         }
 
@@ -76,18 +70,13 @@ namespace UnityEngine
             return t;
         }
 
-        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
-
-        public void SetSiblingIndex(int index)
+        public void SetAsLastSibling()
         {
             if (m_parent == null) return;
             m_parent.m_children.Remove(this);
-            m_parent.m_children.Insert(Mathf.Clamp(index, 0, m_parent.m_children.Count), this);
+            m_parent.m_children.Add(this);
         }
 
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public bool IsChildOf(Transform p) => this == p || (m_parent != null && m_parent.IsChildOf(p));
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
 
         internal virtual void CopyFrom(Transform other)
@@ -203,7 +192,5 @@ namespace UnityEngine
             localPoint = rect.InverseTransformPoint(screenPoint);
             return true;
         }
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => rect.ContainsScreenPoint(screenPoint);
     }
 }
