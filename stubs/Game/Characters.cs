@@ -62,17 +62,12 @@ public class Player : Humanoid
     public readonly HashSet<string> KnownItems = new HashSet<string>();
     public readonly Dictionary<Skills.SkillType, float> SkillRaises = new Dictionary<Skills.SkillType, float>();
 
-    // The first player to wake becomes the local one, as the game's spawn does.
-    private void Awake()
-    {
-        if (m_localPlayer == null) SetLocalPlayer();
-    }
-
     private void OnDestroy()
     {
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
+    // The game's spawn makes the spawned player the local one.
     public void SetLocalPlayer() => m_localPlayer = this;
 
     private void Update()

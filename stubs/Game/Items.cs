@@ -120,8 +120,8 @@ public class ObjectDB : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    // Points each prefab's item data at its prefab; the host calls it after filling m_items.
-    public void UpdateRegisters()
+    // Points each prefab's item data at its prefab (on waking: the host fills m_items before that).
+    private void UpdateRegisters()
     {
         foreach (var prefab in m_items)
         {
