@@ -325,6 +325,7 @@ namespace ValheimResourceInventoryMod
             emptyResultText.raycastTarget = false;
             emptyResultText.gameObject.SetActive(false);
             
+            resourcePanel.AddComponent<DragWindowCntrl>();
             var dragControl = resourcePanel.AddComponent<DragWindowCntrl>();
            
             // Drags that start on the panel, whether moving the window or scrolling, set

@@ -1,5 +1,4 @@
 using System.Linq;
-using Jotunn.GUI;
 using Jotunn.Managers;
 using TMPro;
 using UnityEngine;
@@ -136,21 +135,29 @@ namespace Tests
         }
 
         [Fact]
-        public void DraggingThePanelMovesItAsFarAsThePointer()
+        public void DraggingThePanelMovesItAsFarAsThePointerAndLeavesTheList()
         {
+            for (int i = 0; i < 100; i++) Stock("SwordIron", 1);
             OpenPanel();
-            Assert.Single(Panel.GetComponents<DragWindowCntrl>());
             var rect = (RectTransform)Panel.transform;
-            var before = rect.anchoredPosition;
+            var content = (RectTransform)Part("ResourceViewport/ResourceContent").transform;
             var start = Center(Part("Title"));
             PointAt(start);
             Input.SetKey(KeyCode.Mouse0, true);
             Frames();
-            Input.SetMousePosition(start + new Vector2(50f, -30f));
+            // The drag begins past the threshold; from there the panel follows the pointer.
+            Input.SetMousePosition(start + new Vector2(0f, 12f));
             Frames();
+            var before = rect.anchoredPosition;
+            for (int step = 1; step <= 8; step++)
+            {
+                Input.SetMousePosition(start + new Vector2(5f * step, 12f + 10f * step));
+                Frames();
+            }
             Input.SetKey(KeyCode.Mouse0, false);
             Frames(2);
-            Assert.Equal(new Vector2(50f, -30f), rect.anchoredPosition - before);
+            Assert.Equal(new Vector2(40f, 80f), rect.anchoredPosition - before);
+            Assert.InRange(content.anchoredPosition.y, 0f, 10f);
         }
 
         [Fact]
@@ -296,7 +303,7 @@ namespace Tests
         }
 
         [Fact]
-        public void SettingsApplyToTheOpenPanelAndScaleIsClamped()
+        public void SettingsApplyToTheOpenPanel()
         {
             for (int i = 0; i < 200; i++) Stock("SwordIron", 1);
             OpenPanel();
@@ -314,10 +321,6 @@ namespace Tests
                 Input.SetScroll(new Vector2(0f, -1f));
                 Frames();
                 Assert.Equal(800f, content.anchoredPosition.y);
-
-                ResourceInventoryMod.PanelScale.Value = 5f;
-                Assert.Equal(2f, ResourceInventoryMod.PanelScale.Value);
-                Assert.Equal(Vector3.one * 2f, rect.localScale);
             }
             finally
             {

@@ -1,7 +1,8 @@
 // Stand-in for Unity's UnityEngine.UI.ScrollRect (not the real UnityEngine), vertical scrolling only,
 // for content anchored at the top of the viewport: content.anchoredPosition.y runs from 0 (top) to
-// contentHeight - viewportHeight (bottom). The wheel and left-button drags move the content; every
-// move raises onValueChanged and keeps the linked vertical scrollbar in step, and the scrollbar
+// contentHeight - viewportHeight (bottom). The wheel moves the content; a left-button drag sets it
+// from where it was when the drag began, moved as far as the pointer has moved since then in the
+// viewport's own space (which moves with the panel). Every move raises onValueChanged and keeps the linked vertical scrollbar in step, and the scrollbar
 // moves the content back. No elastic bounce (Elastic clamps like Clamped) and no inertia beyond one
 // onValueChanged at the first Update after a drag ends.
 using UnityEngine.Events;
@@ -23,6 +24,8 @@ namespace UnityEngine.UI
         [SerializeField] private Scrollbar m_VerticalScrollbar;
         private readonly ScrollRectEvent m_OnValueChanged = new ScrollRectEvent();
         private Vector2 m_LastPosition;
+        private Vector2 m_PointerStartLocalCursor;
+        private Vector2 m_ContentStartPosition;
         private bool m_Settle;
 
         public RectTransform content { get => m_Content; set => m_Content = value; }
@@ -38,7 +41,6 @@ namespace UnityEngine.UI
             get => m_VerticalScrollbar;
             set
             {
-                if (m_VerticalScrollbar != null) m_VerticalScrollbar.onValueChanged.RemoveListener(SetVerticalNormalizedPosition);
                 m_VerticalScrollbar = value;
                 if (m_VerticalScrollbar != null) m_VerticalScrollbar.onValueChanged.AddListener(SetVerticalNormalizedPosition);
                 SyncScrollbar();
@@ -109,17 +111,21 @@ namespace UnityEngine.UI
             MoveTo(m_Content.anchoredPosition.y - data.scrollDelta.y * m_ScrollSensitivity);
         }
 
-        public virtual void OnBeginDrag(PointerEventData eventData) { }
+        public virtual void OnBeginDrag(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || m_Content == null) return;
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(ViewRect, eventData.position, null, out m_PointerStartLocalCursor);
+            m_ContentStartPosition = m_Content.anchoredPosition;
+        }
+
         public virtual void OnEndDrag(PointerEventData eventData) => m_Settle = eventData.button == PointerEventData.InputButton.Left;
 
         public virtual void OnDrag(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !m_Vertical || m_Content == null) return;
-            // The content follows the pointer, in the viewport's local units (the panel may be scaled).
-            var view = ViewRect;
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(view, eventData.position, null, out var now);
-            RectTransformUtility.ScreenPointToLocalPointInRectangle(view, eventData.position - eventData.delta, null, out var before);
-            MoveTo(m_Content.anchoredPosition.y + (now.y - before.y));
+            // The pointer's movement since the drag began, in the viewport's local units (the panel may be scaled).
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(ViewRect, eventData.position, null, out var now);
+            MoveTo(m_ContentStartPosition.y + (now.y - m_PointerStartLocalCursor.y));
         }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for Unity's UnityEngine.EventSystems (not the real one): once a frame the EventSystem
 // raycasts the mouse position against the UI (the topmost active raycast-target Graphic under a
 // canvas, inside every RectMask2D above it, with no CanvasGroup above it that blocks raycasts) and
-// delivers the handler calls as Unity does: enter/exit on moves, down/up/click, begin/drag/end drags,
+// delivers the handler calls as Unity does: enter/exit on moves, down/click, begin/drag/end drags (a
+// drag begins once the pointer is past the drag threshold, 10 px, from where it was pressed),
 // wheel scroll, and selection (ISelectHandler/IDeselectHandler) on press.
 using System;
 using System.Collections.Generic;
@@ -14,7 +15,6 @@ namespace UnityEngine.EventSystems
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
@@ -32,14 +32,15 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
+        public enum InputButton { Left, Right }
 
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
-        public Vector2 scrollDelta { get; set; }
-        public GameObject pointerPress { get; set; }
-        public GameObject pointerDrag { get; set; }
+        internal Vector2 delta { get; set; }
+        internal Vector2 pressPosition { get; set; }
+        internal Vector2 scrollDelta { get; set; }
+        internal GameObject pointerPress { get; set; }
+        internal GameObject pointerDrag { get; set; }
         public bool dragging { get; set; }
     }
 
@@ -79,13 +80,15 @@ namespace UnityEngine.EventSystems
     {
         public static EventSystem current { get; set; }
 
+        private const float DragThreshold = 10f;
+
         private GameObject m_selected;
         private GameObject m_hovered;
         private Vector2 m_lastPosition;
         private readonly Dictionary<PointerEventData.InputButton, PointerEventData> m_presses =
             new Dictionary<PointerEventData.InputButton, PointerEventData>();
 
-        public GameObject currentSelectedGameObject => m_selected;
+        internal GameObject currentSelectedGameObject => m_selected;
 
         private void OnEnable() => current = this;
 
@@ -105,7 +108,7 @@ namespace UnityEngine.EventSystems
         }
 
         /// <summary>The topmost raycast-target graphic under the screen point, or null.</summary>
-        public GameObject RaycastTop(Vector2 point)
+        private GameObject RaycastTop(Vector2 point)
         {
             GameObject top = null;
             var roots = Engine.Roots().Where(g => g.activeInHierarchy && g.GetComponent<Canvas>() != null)
@@ -160,7 +163,7 @@ namespace UnityEngine.EventSystems
                 var key = KeyCode.Mouse0 + (int)button;
                 if (Input.GetKeyDown(key))
                 {
-                    var data = new PointerEventData { button = button, position = pos };
+                    var data = new PointerEventData { button = button, position = pos, pressPosition = pos };
                     if (button == PointerEventData.InputButton.Left)
                         SetSelectedGameObject(ExecuteEvents.GetEventHandler<ISelectHandler>(hit));
                     data.pointerPress = ExecuteEvents.ExecuteHierarchy<IPointerDownHandler>(hit, h => h.OnPointerDown(data))
@@ -174,18 +177,17 @@ namespace UnityEngine.EventSystems
                 press.delta = delta;
                 if (Input.GetKey(key) && press.pointerDrag != null && delta != Vector2.zero)
                 {
-                    if (!press.dragging)
+                    if (!press.dragging && (pos - press.pressPosition).magnitude >= DragThreshold)
                     {
                         press.dragging = true;
                         ExecuteEvents.Execute<IBeginDragHandler>(press.pointerDrag, h => h.OnBeginDrag(press));
                     }
-                    ExecuteEvents.Execute<IDragHandler>(press.pointerDrag, h => h.OnDrag(press));
+                    if (press.dragging) ExecuteEvents.Execute<IDragHandler>(press.pointerDrag, h => h.OnDrag(press));
                 }
 
                 if (!Input.GetKey(key))
                 {
                     m_presses.Remove(button);
-                    ExecuteEvents.Execute<IPointerUpHandler>(press.pointerPress, h => h.OnPointerUp(press));
                     var click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(hit);
                     if (!press.dragging && click != null && click == press.pointerPress)
                         ExecuteEvents.Execute<IPointerClickHandler>(click, h => h.OnPointerClick(press));
