@@ -92,7 +92,12 @@ namespace ValheimResourceInventoryMod
                     // store, which is counted below.
                     int countInInventory = 0;
                     foreach (var bagItem in user.GetInventory().GetAllItems())
-                        if (bagItem.m_shared.m_name == materialName) countInInventory += bagItem.m_stack;
+                    {
+                        if (bagItem.m_shared.m_name == materialName)
+                        {
+                            countInInventory += bagItem.m_stack;
+                        }
+                    }
                     // Only the first resource slot whose name matches is counted and drawn from.
                     int countInResourceInventory = 0;
                     CustomInventorySlot slot = null;

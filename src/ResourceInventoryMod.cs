@@ -120,8 +120,6 @@ namespace ValheimResourceInventoryMod
             // The checkbox works as a one-shot button: the handler clears the inventory and sets
             // it back to false.
             ClearInventoryAction.SettingChanged += OnClearInventoryRequested;
-            // Logged before the debug switch is bound, so the hotkeys show whatever its value.
-            LogHotkeys();
             ModLog.DebugEnabled = Config.Bind("System",
                 "Debug logging", false,
                 "Пишет в BepInEx.LogOutput.log подробности работы мода (для диагностики проблем).");
@@ -131,6 +129,7 @@ namespace ValheimResourceInventoryMod
             PanelPositionX.SettingChanged += OnSettingChanged;
             PanelPositionY.SettingChanged += OnSettingChanged;
 
+            LogHotkeys();
             _harmony = new Harmony(PluginGUID);
             PatchAllClassesSafe();
 
