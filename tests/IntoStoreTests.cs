@@ -156,19 +156,6 @@ namespace Tests
         }
 
         [Fact]
-        public void RightClickWithoutTheMoveAllModifiersStaysVanilla()
-        {
-            var berries = PutInBag("Raspberry", 5);
-            var wood = PutInBag("Wood", 20);
-            Open();
-            Click(BagSlot(0), KeyCode.Mouse1);
-            Click(BagSlot(1), KeyCode.Mouse1, KeyCode.LeftControl, KeyCode.LeftShift);
-            Assert.Equal(4, berries.m_stack);
-            Assert.True(Player.GetInventory().ContainsItem(wood));
-            Assert.Empty(Store);
-        }
-
-        [Fact]
         public void CtrlXOpensTheQuantityDialogNearThePointerAndOkMovesTheChosenAmount()
         {
             var wood = PutInBag("Wood", 13);

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using HarmonyLib;
 using UnityEngine;
 using ValheimResourceInventoryMod;
 using Xunit;
@@ -219,14 +218,14 @@ namespace Tests
         {
             var fermenter = Fermenter();
             Stash("MeadBaseTasty", 2);
-            Traverse.Create(fermenter).Field("m_hasRoof").SetValue(false);
+            fermenter.m_roofOverhead = false;
             Assert.False(fermenter.Interact(Player, false, false));
             Assert.Equal("$piece_fermenter_needroof", LastMessage);
-            Traverse.Create(fermenter).Field("m_hasRoof").SetValue(true);
-            Traverse.Create(fermenter).Field("m_exposed").SetValue(true);
+            fermenter.m_roofOverhead = true;
+            fermenter.m_openToSky = true;
             Assert.False(fermenter.Interact(Player, false, false));
             Assert.Equal("$piece_fermenter_exposed", LastMessage);
-            Traverse.Create(fermenter).Field("m_exposed").SetValue(false);
+            fermenter.m_openToSky = false;
 
             new GameObject("ward").AddComponent<PrivateArea>().m_accessDenied = true;
             Assert.True(fermenter.Interact(Player, false, false));

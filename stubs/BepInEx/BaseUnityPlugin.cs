@@ -21,7 +21,7 @@ namespace BepInEx
             this.Version = System.Version.Parse(Version);
         }
 
-        public static BepInPlugin Of(Type pluginType)
+        internal static BepInPlugin Of(Type pluginType)
         {
             var info = (BepInPlugin)GetCustomAttribute(pluginType, typeof(BepInPlugin));
             if (info == null)
@@ -36,8 +36,8 @@ namespace BepInEx
         [Flags]
         public enum DependencyFlags { HardDependency = 1 }
 
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        internal string DependencyGUID { get; }
+        internal DependencyFlags Flags { get; }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {

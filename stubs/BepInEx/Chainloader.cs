@@ -12,7 +12,7 @@ namespace BepInEx.Bootstrap
         public static GameObject ManagerObject { get; private set; }
 
         // Loaded plugins by GUID.
-        public static readonly Dictionary<string, BaseUnityPlugin> Plugins = new Dictionary<string, BaseUnityPlugin>();
+        private static readonly Dictionary<string, BaseUnityPlugin> Plugins = new Dictionary<string, BaseUnityPlugin>();
 
         public static List<BaseUnityPlugin> LoadPlugins(params Type[] pluginTypes)
         {

@@ -30,7 +30,7 @@ namespace BepInEx.Configuration
         }
     }
 
-    public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
+    internal sealed class ConfigDefinition : IEquatable<ConfigDefinition>
     {
         public string Section { get; }
         public string Key { get; }
@@ -45,7 +45,7 @@ namespace BepInEx.Configuration
     // The description text is not kept: nothing here reads it.
     public class ConfigDescription
     {
-        public AcceptableValueBase AcceptableValues { get; }
+        internal AcceptableValueBase AcceptableValues { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
@@ -60,8 +60,8 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public T MinValue { get; }
-        public T MaxValue { get; }
+        private T MinValue { get; }
+        private T MaxValue { get; }
 
         public AcceptableValueRange(T minValue, T maxValue)
         {
@@ -80,8 +80,8 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        public ConfigDescription Description { get; }
-        public Type SettingType { get; }
+        internal ConfigDescription Description { get; }
+        internal Type SettingType { get; }
 
         protected ConfigEntryBase(Type settingType, ConfigDescription description)
         {

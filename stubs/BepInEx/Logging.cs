@@ -6,7 +6,7 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
+        private string SourceName { get; }
 
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 

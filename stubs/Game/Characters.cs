@@ -11,7 +11,7 @@ public class MessageHud : MonoBehaviour
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None, Cooking }
+    public enum SkillType { Cooking }
 }
 
 public class Character : MonoBehaviour
@@ -24,7 +24,7 @@ public class Character : MonoBehaviour
 
 public class Humanoid : Character
 {
-    public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
 
     public Inventory GetInventory() => m_inventory;
 
@@ -55,8 +55,8 @@ public class Player : Humanoid
 
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public List<Food> m_foods = new List<Food>();
-    public float m_autoPickupRange = 2f;
-    public float m_maxCarryWeight = 300f;
+    private float m_autoPickupRange = 2f;
+    private float m_maxCarryWeight = 300f;
 
     // Host side: shared names made known, and the total raised per skill.
     public readonly HashSet<string> KnownItems = new HashSet<string>();

@@ -73,8 +73,6 @@ public class CookingStation : MonoBehaviour
         return false;
     }
 
-    private ItemConversion GetConversion(ItemDrop.ItemData item) => m_conversion.FirstOrDefault(c => StationUtil.Matches(c.m_from, item));
-
     private ItemDrop.ItemData FindCookableItem(Inventory inventory) => StationUtil.FindFirst(inventory, m_conversion.Select(c => c.m_from));
 
     public bool OnAddFoodSwitch(Switch caller, Humanoid user, ItemDrop.ItemData item) => UseStation(user, item);
@@ -91,18 +89,8 @@ public class CookingStation : MonoBehaviour
             m_nview.InvokeRPC("RPC_RemoveDoneItem", user.transform.position, 1);
             return true;
         }
-        if (item == null) item = FindCookableItem(user.GetInventory());
-        if (item == null)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_noprocessableitems");
-            return false;
-        }
-        var conversion = GetConversion(item);
-        if (conversion == null)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_wontwork");
-            return false;
-        }
+        var input = StationUtil.ConversionInput(user, ref item, m_conversion.Select(c => c.m_from));
+        if (input == null) return false;
         if (m_requireFire && !IsFireLit())
         {
             user.Message(MessageHud.MessageType.Center, "$msg_needfire");
@@ -116,7 +104,7 @@ public class CookingStation : MonoBehaviour
         var piece = StationUtil.PieceOf(user.GetInventory(), item);
         if (piece == null) return false;
         user.GetInventory().RemoveItem(piece, 1);
-        m_nview.InvokeRPC("RPC_AddItem", conversion.m_from.gameObject.name);
+        m_nview.InvokeRPC("RPC_AddItem", input.gameObject.name);
         return true;
     }
 

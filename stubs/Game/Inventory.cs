@@ -16,8 +16,8 @@ public class Inventory
         m_height = h;
     }
 
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
+    internal int GetWidth() => m_width;
+    internal int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);

@@ -14,8 +14,8 @@ using UnityEngine.UI;
 public class Container : MonoBehaviour
 {
     public string m_name = "Container";
-    public int m_width = 5;
-    public int m_height = 3;
+    private int m_width = 5;
+    private int m_height = 3;
 
     private Inventory m_inventory;
 
@@ -38,8 +38,8 @@ public class UITooltip : MonoBehaviour
 public class InventoryElement : MonoBehaviour, IPointerEnterHandler, IPointerClickHandler
 {
     public Vector2i Position;
-    public InventoryGrid m_grid;
-    public UITooltip m_tooltip;
+    internal InventoryGrid m_grid;
+    internal UITooltip m_tooltip;
 
     public RectTransform GetElementRectTransform() => GetComponent<RectTransform>();
 
@@ -54,10 +54,10 @@ public class InventoryElement : MonoBehaviour, IPointerEnterHandler, IPointerCli
 
 public class InventoryGrid : MonoBehaviour
 {
-    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onSelected;
-    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
-    public float m_elementSpace = 70f;
-    public float m_elementSize = 64f;
+    internal Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onSelected;
+    internal Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
+    private float m_elementSpace = 70f;
+    private float m_elementSize = 64f;
 
     private Inventory m_inventory;
     private int m_builtWidth;
@@ -70,7 +70,7 @@ public class InventoryGrid : MonoBehaviour
 
     // Shows an inventory: one element per slot from the grid's top-left corner, rebuilt only when the
     // inventory or its size changes; null clears the grid.
-    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
+    internal void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
     {
         int w = inventory?.GetWidth() ?? 0, h = inventory?.GetHeight() ?? 0;
         if (inventory == m_inventory && w == m_builtWidth && h == m_builtHeight) return;

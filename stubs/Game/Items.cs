@@ -16,8 +16,6 @@ public struct Vector2i
         this.x = x;
         this.y = y;
     }
-
-    public override string ToString() => $"({x}, {y})";
 }
 
 public class ItemDrop : MonoBehaviour
@@ -50,7 +48,7 @@ public class ItemDrop : MonoBehaviour
         public string m_crafterName = "";
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public GameObject m_dropPrefab;
-        public Vector2i m_gridPos;
+        internal Vector2i m_gridPos;
 
         // A copy with its own custom-data dictionary; the shared data stays shared.
         public ItemData Clone()
@@ -60,7 +58,7 @@ public class ItemDrop : MonoBehaviour
             return copy;
         }
 
-        public float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
+        internal float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
 
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Math.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
 
@@ -97,7 +95,7 @@ public class ItemDrop : MonoBehaviour
             public float m_weight = 1f;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
-            public float m_durabilityPerLevel = 50f;
+            internal float m_durabilityPerLevel = 50f;
             public float m_food;
         }
     }

@@ -67,7 +67,7 @@ public class Localization
 
 public class PrivateArea : MonoBehaviour
 {
-    public float m_radius = 10f;
+    private float m_radius = 10f;
     // Host side: the local player is not on this ward's permitted list.
     public bool m_accessDenied;
 
@@ -134,6 +134,22 @@ internal static class StationUtil
 
     // Whether a conversion's input prefab makes the item (same shared name).
     public static bool Matches(ItemDrop prefab, ItemDrop.ItemData item) => prefab != null && prefab.m_itemData.m_shared.m_name == item.m_shared.m_name;
+
+    // Vanilla preamble of a station's input: the item given, else the bag's first of the inputs; the
+    // input prefab that makes it, or null once the user is told why not.
+    public static ItemDrop ConversionInput(Humanoid user, ref ItemDrop.ItemData item, IEnumerable<ItemDrop> inputs)
+    {
+        if (item == null) item = FindFirst(user.GetInventory(), inputs);
+        if (item == null)
+        {
+            user.Message(MessageHud.MessageType.Center, "$msg_noprocessableitems");
+            return null;
+        }
+        var given = item;
+        var input = inputs.FirstOrDefault(p => Matches(p, given));
+        if (input == null) user.Message(MessageHud.MessageType.Center, "$msg_wontwork");
+        return input;
+    }
 
     // The bag's first item that is one of the given prefabs.
     public static ItemDrop.ItemData FindFirst(Inventory inventory, IEnumerable<ItemDrop> prefabs) =>

@@ -39,11 +39,6 @@ public class ZDO
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    private long m_owner;
-
-    public long GetOwner() => m_owner;
-    public void SetOwner(long uid) => m_owner = uid;
-    public bool HasOwner() => m_owner != 0;
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out var v) ? v : defaultValue;
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out var v) ? v : defaultValue;
@@ -62,23 +57,19 @@ public class ZNetView : MonoBehaviour
 {
     public const long Everybody = 0L;
 
-    // Host side: this process's peer id (objects it creates are its own).
-    public static long s_localPeerID = 1L;
+    // This process's peer id: alone in its world, it owns every object.
+    private const long LocalPeerID = 1L;
 
     private ZDO m_zdo;
 
-    private void Awake()
-    {
-        m_zdo = new ZDO();
-        m_zdo.SetOwner(s_localPeerID);
-    }
+    private void Awake() => m_zdo = new ZDO();
 
     public bool IsValid() => m_zdo != null;
-    public void ResetZDO() => m_zdo = null;
+    internal void ResetZDO() => m_zdo = null;
     public ZDO GetZDO() => m_zdo;
-    public bool HasOwner() => m_zdo != null && m_zdo.HasOwner();
-    public bool IsOwner() => m_zdo != null && m_zdo.GetOwner() == s_localPeerID;
-    public void ClaimOwnership() => m_zdo?.SetOwner(s_localPeerID);
+    public bool HasOwner() => IsValid();
+    public bool IsOwner() => IsValid();
+    public void ClaimOwnership() { }
 
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
 
@@ -100,7 +91,7 @@ public class ZNetView : MonoBehaviour
                 return;
             }
             var args = new object[ps.Length];
-            args[0] = s_localPeerID;
+            args[0] = LocalPeerID;
             for (int i = 1; i < ps.Length; i++)
             {
                 object value = i - 1 < parameters.Length ? parameters[i - 1] : null;

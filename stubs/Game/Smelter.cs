@@ -33,10 +33,6 @@ public class Smelter : MonoBehaviour
 
     private bool IsItemAllowed(string itemName) => m_conversion.Any(c => StationUtil.Matches(c.m_from, itemName));
 
-    private ItemConversion GetConversion(ItemDrop.ItemData item) => m_conversion.FirstOrDefault(c => StationUtil.Matches(c.m_from, item));
-
-    private ItemDrop.ItemData FindCookableItem(Inventory inventory) => StationUtil.FindFirst(inventory, m_conversion.Select(c => c.m_from));
-
     public bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
         return StationUtil.AddFuel(user, item, m_fuelItem, GetFuel(), m_maxFuel, m_nview);
@@ -44,18 +40,8 @@ public class Smelter : MonoBehaviour
 
     public bool OnAddOre(Switch sw, Humanoid user, ItemDrop.ItemData item)
     {
-        if (item == null) item = FindCookableItem(user.GetInventory());
-        if (item == null)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_noprocessableitems");
-            return false;
-        }
-        var conversion = GetConversion(item);
-        if (conversion == null)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_wontwork");
-            return false;
-        }
+        var input = StationUtil.ConversionInput(user, ref item, m_conversion.Select(c => c.m_from));
+        if (input == null) return false;
         if (GetQueueSize() >= m_maxOre)
         {
             user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
@@ -65,7 +51,7 @@ public class Smelter : MonoBehaviour
         if (item == null) return false;
         user.Message(MessageHud.MessageType.Center, "$msg_added " + item.m_shared.m_name);
         user.GetInventory().RemoveItem(item, 1);
-        m_nview.InvokeRPC("RPC_AddOre", conversion.m_from.gameObject.name);
+        m_nview.InvokeRPC("RPC_AddOre", input.gameObject.name);
         m_addedOreTime = Time.time;
         return true;
     }
@@ -98,6 +84,9 @@ public class Fermenter : MonoBehaviour
     }
 
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
+    // Host side: whether the world puts a roof over the fermenter, and whether it stands open to the sky.
+    public bool m_roofOverhead = true;
+    public bool m_openToSky;
 
     private ZNetView m_nview;
     private bool m_hasRoof = true;
@@ -107,8 +96,12 @@ public class Fermenter : MonoBehaviour
 
     private Status GetStatus() => m_nview.GetZDO().GetString(ZDOVars.s_content) == "" ? Status.Empty : Status.Fermenting;
 
-    // The world can't be probed here: m_hasRoof and m_exposed stay as set.
-    private void UpdateCover(float dt, bool forceUpdate) { }
+    // Cover as the world has it, set from the host side.
+    private void UpdateCover(float dt, bool forceUpdate)
+    {
+        m_hasRoof = m_roofOverhead;
+        m_exposed = m_openToSky;
+    }
 
     private bool IsItemAllowed(string itemName) => m_conversion.Any(c => StationUtil.Matches(c.m_from, itemName));
 

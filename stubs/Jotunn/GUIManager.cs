@@ -49,7 +49,6 @@ namespace Jotunn.Managers
         {
             if (scene.name != "main" || CustomGUIFront != null) return;
             CustomGUIFront = new GameObject("CustomGUIFront", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
-            SceneManager.MoveGameObjectToScene(CustomGUIFront, scene);
             CustomGUIFront.GetComponent<Canvas>().sortingOrder = 30000;
         }
 

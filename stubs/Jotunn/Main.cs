@@ -9,7 +9,7 @@ namespace Jotunn
     public class Main : BaseUnityPlugin
     {
         public const string ModGuid = "com.jotunn.jotunn";
-        public const string ModName = "Jotunn";
+        private const string ModName = "Jotunn";
         public const string Version = "1.0.0";
 
         private void Awake()

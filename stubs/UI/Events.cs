@@ -14,9 +14,8 @@ namespace UnityEngine.Events
         private readonly List<Delegate> m_calls = new List<Delegate>();
 
         protected void Add(Delegate call) { if (call != null) m_calls.Add(call); }
-        protected void Remove(Delegate call) => m_calls.Remove(call);
 
-        // A snapshot, so a listener may add or remove listeners while the event runs.
+        // A snapshot, so a listener may add listeners while the event runs.
         protected Delegate[] Calls => m_calls.ToArray();
     }
 
@@ -29,7 +28,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => Add(call);
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> c in Calls) c(arg0); }
     }
 }

@@ -23,7 +23,7 @@ namespace UnityEngine.UI
         public float size { get => m_Size; set { m_Size = Mathf.Clamp01(value); UpdateVisuals(); } }
         public ScrollEvent onValueChanged => m_OnValueChanged;
 
-        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
+        internal virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
         private bool Vertical => m_Direction == Direction.BottomToTop || m_Direction == Direction.TopToBottom;
         private bool Reversed => m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom;

@@ -15,7 +15,7 @@ namespace UnityEngine.UI
         public Color selectedColor { get; set; }
         public Color disabledColor { get; set; }
 
-        public static ColorBlock defaultColorBlock => new ColorBlock
+        internal static ColorBlock defaultColorBlock => new ColorBlock
         {
             normalColor = Color.white,
             highlightedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
@@ -27,7 +27,7 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour, IPointerDownHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
 
         [SerializeField] private Transition m_Transition = Transition.ColorTint;
         [SerializeField] private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
@@ -38,7 +38,7 @@ namespace UnityEngine.UI
         public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
 
         /// <summary>Under no CanvasGroup that turns interaction off.</summary>
-        public virtual bool IsInteractable()
+        internal virtual bool IsInteractable()
         {
             for (var t = transform; t != null; t = t.parent)
             {

@@ -14,8 +14,8 @@ namespace TMPro
 {
     public class TMP_InputField : Selectable
     {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public enum LineType { SingleLine, MultiLineNewline }
+        public enum ContentType { Standard }
         protected enum EditState { Continue, Finish }
         public class OnChangeEvent : UnityEvent<string> { }
         public class SelectionEvent : UnityEvent<string> { }

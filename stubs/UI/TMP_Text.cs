@@ -11,12 +11,12 @@ namespace TMPro
     // Horizontal bits in the low byte, vertical bits above, so Top | Left == TopLeft.
     public enum TextAlignmentOptions
     {
-        Left = 0x1, Center = 0x2, Right = 0x4,
-        Top = 0x100, Middle = 0x200, Bottom = 0x400, Midline = 0x2000,
+        Left = 0x1, Center = 0x2,
+        Top = 0x100, Midline = 0x2000,
         TopLeft = Top | Left, MidlineLeft = Midline | Left
     }
 
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
+    public enum TextOverflowModes { Overflow, Ellipsis }
 
     public class TMP_FontAsset : ScriptableObject
     {

@@ -37,14 +37,14 @@ namespace UnityEngine
 
     public class Camera : Behaviour { }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; } = RenderMode.ScreenSpaceOverlay;
         public Camera worldCamera { get; }
         public bool overrideSorting { get; set; }
-        public int sortingOrder { get; set; }
+        internal int sortingOrder { get; set; }
         public static void ForceUpdateCanvases() { }
     }
 
@@ -62,7 +62,7 @@ namespace UnityEngine
         public void SetFloat(string name, float value) { }
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public struct RaycastHit
     {

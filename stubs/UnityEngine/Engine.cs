@@ -190,19 +190,17 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; } = 1f / 60f;
-        public static int frameCount { get; internal set; }
+        internal static float deltaTime { get; set; } = 1f / 60f;
+        internal static int frameCount { get; set; }
     }
 
     public enum KeyCode
     {
-        None, Backspace, Tab, Return, Escape, Space, Delete, KeypadEnter,
+        None, Backspace, Return, Escape, Space, Delete, KeypadEnter,
         Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
         A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        UpArrow, DownArrow, RightArrow, LeftArrow,
-        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
-        Mouse0, Mouse1, Mouse2, Mouse3, Mouse4
+        Mouse0, Mouse1, Mouse2
     }
 
     public class Event
@@ -219,8 +217,8 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
 
         public static Vector3 mousePosition { get; private set; }
-        public static Vector2 mouseScrollDelta { get; private set; }
-        public static string inputString { get; private set; } = "";
+        internal static Vector2 mouseScrollDelta { get; private set; }
+        internal static string inputString { get; private set; } = "";
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
@@ -256,7 +254,7 @@ namespace UnityEngine
         public static int height => 1080;
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     public static class Debug
     {
@@ -266,7 +264,7 @@ namespace UnityEngine
         /// <summary>Whether lines are also printed to the console.</summary>
         public static bool Echo = true;
 
-        public static void Write(LogType type, string source, string message)
+        internal static void Write(LogType type, string source, string message)
         {
             string level = type == LogType.Log ? "Info   " : type == LogType.Warning ? "Warning" : "Error  ";
             string line = $"[{level}:{source,10}] {message}";
@@ -277,7 +275,7 @@ namespace UnityEngine
         public static void Log(object message) => Write(LogType.Log, "Unity Log", message?.ToString());
         public static void LogWarning(object message) => Write(LogType.Warning, "Unity Log", message?.ToString());
         public static void LogError(object message) => Write(LogType.Error, "Unity Log", message?.ToString());
-        public static void LogException(Exception exception) => Write(LogType.Exception, "Unity Log", exception?.ToString());
+        internal static void LogException(Exception exception) => Write(LogType.Exception, "Unity Log", exception?.ToString());
     }
 
     public static class Resources
@@ -290,7 +288,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene
     {
@@ -299,10 +297,9 @@ namespace UnityEngine.SceneManagement
 
     public static class SceneManager
     {
-        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
+        internal static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
         /// <summary>There is one scene at a time here, so a root object is already in it.</summary>
-        public static void MoveGameObjectToScene(GameObject go, Scene scene) { }
 
         /// <summary>Destroys the scene's objects (not those kept with DontDestroyOnLoad), then
         /// raises sceneLoaded for the new one.</summary>

@@ -160,7 +160,7 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => m_enabled && !m_destroyed && m_gameObject.activeInHierarchy;
+        internal bool isActiveAndEnabled => m_enabled && !m_destroyed && m_gameObject.activeInHierarchy;
     }
 
     public class YieldInstruction { }
@@ -205,7 +205,7 @@ namespace UnityEngine
             m_coroutines.Remove(routine);
         }
 
-        public void StopAllCoroutines()
+        internal void StopAllCoroutines()
         {
             foreach (var c in m_coroutines) c.m_done = true;
             m_coroutines.Clear();

@@ -16,7 +16,7 @@ namespace UnityEngine
         internal Vector3 m_localPosition;
         private Vector3 m_localScale = Vector3.one;
 
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        private Quaternion localRotation { get; set; } = Quaternion.identity;
         public Quaternion rotation
         {
             get => m_parent == null ? localRotation : m_parent.rotation * localRotation;
@@ -24,8 +24,8 @@ namespace UnityEngine
         }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
-        public virtual Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
+        private Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
+        internal virtual Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
 
         public Vector3 position
         {
@@ -33,7 +33,7 @@ namespace UnityEngine
             set => localPosition = m_parent == null ? value : m_parent.InverseTransformPoint(value);
         }
 
-        public Vector3 TransformPoint(Vector3 p) => position + Vector3.Scale(lossyScale, p);
+        internal Vector3 TransformPoint(Vector3 p) => position + Vector3.Scale(lossyScale, p);
 
         public Vector3 InverseTransformPoint(Vector3 p)
         {
@@ -123,7 +123,7 @@ namespace UnityEngine
             }
         }
 
-        public override Vector3 localPosition
+        internal override Vector3 localPosition
         {
             get
             {
