@@ -2,9 +2,10 @@
 // for content anchored at the top of the viewport: content.anchoredPosition.y runs from 0 (top) to
 // contentHeight - viewportHeight (bottom). The wheel moves the content; a left-button drag sets it
 // from where it was when the drag began, moved as far as the pointer has moved since then in the
-// viewport's own space (which moves with the panel). Every move raises onValueChanged and keeps the linked vertical scrollbar in step, and the scrollbar
-// moves the content back. No elastic bounce (Elastic clamps like Clamped) and no inertia beyond one
-// onValueChanged at the first Update after a drag ends.
+// viewport's own space (which moves with the panel). Every move raises onValueChanged and keeps the
+// linked vertical scrollbar in step, and the scrollbar moves the content back. No elastic bounce
+// (Elastic clamps like Clamped) and no inertia beyond one onValueChanged at the first Update after a
+// drag ends.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 

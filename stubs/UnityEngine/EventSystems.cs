@@ -36,7 +36,6 @@ namespace UnityEngine.EventSystems
 
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
-        internal Vector2 delta { get; set; }
         internal Vector2 pressPosition { get; set; }
         internal Vector2 scrollDelta { get; set; }
         internal GameObject pointerPress { get; set; }
@@ -149,7 +148,7 @@ namespace UnityEngine.EventSystems
             m_lastPosition = pos;
             var hit = RaycastTop(pos);
 
-            var enter = new PointerEventData { position = pos, delta = delta };
+            var enter = new PointerEventData { position = pos };
             var oldChain = Chain(m_hovered);
             var newChain = Chain(hit);
             foreach (var go in oldChain.Where(g => g != null && !newChain.Contains(g)))
@@ -174,7 +173,6 @@ namespace UnityEngine.EventSystems
 
                 if (!m_presses.TryGetValue(button, out var press)) continue;
                 press.position = pos;
-                press.delta = delta;
                 if (Input.GetKey(key) && press.pointerDrag != null && delta != Vector2.zero)
                 {
                     if (!press.dragging && (pos - press.pressPosition).magnitude >= DragThreshold)
