@@ -1,6 +1,7 @@
 // Stand-in for the game's network objects (not the real Valheim): one process is the whole world, so
 // ZNetView's RPCs reach the named method on the same GameObject at once, each view keeps one ZDO of
-// typed values, and ZNetScene destroys objects. Also ZDOID, ZDOVars and GetStableHashCode.
+// typed values, and ZNetScene destroys objects. Also ZNet (this process's peer id), ZDOID, ZDOVars
+// and GetStableHashCode.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -26,6 +27,11 @@ public static class ZDOVars
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_content = "content".GetStableHashCode();
     public static readonly int s_queued = "queued".GetStableHashCode();
+}
+
+public class ZNet
+{
+    public static long GetUID() => ZNetView.LocalPeerID;
 }
 
 public struct ZDOID
@@ -58,7 +64,7 @@ public class ZNetView : MonoBehaviour
     public const long Everybody = 0L;
 
     // This process's peer id: alone in its world, it owns every object.
-    private const long LocalPeerID = 1L;
+    internal const long LocalPeerID = 1L;
 
     private ZDO m_zdo;
 
@@ -73,10 +79,13 @@ public class ZNetView : MonoBehaviour
 
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
 
+    public void InvokeRPC(long targetPeerID, string method, params object[] parameters) => InvokeRPCFrom(LocalPeerID, method, parameters);
+
     // Calls the method named `method` on a component of this object with the sender id first, as the
     // receiving peer would. Data the method does not read is ignored; a value of the wrong type (or
-    // missing) is logged as an error and the call is dropped, as a bad package would be.
-    public void InvokeRPC(long targetPeerID, string method, params object[] parameters)
+    // missing) is logged as an error and the call is dropped, as a bad package would be. Host side:
+    // another client's call reaches this owner with that client's peer id as the sender.
+    public void InvokeRPCFrom(long sender, string method, params object[] parameters)
     {
         parameters = parameters ?? new object[0];
         foreach (var component in GetComponents<MonoBehaviour>())
@@ -91,7 +100,7 @@ public class ZNetView : MonoBehaviour
                 return;
             }
             var args = new object[ps.Length];
-            args[0] = LocalPeerID;
+            args[0] = sender;
             for (int i = 1; i < ps.Length; i++)
             {
                 object value = i - 1 < parameters.Length ? parameters[i - 1] : null;

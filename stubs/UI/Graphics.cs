@@ -11,7 +11,18 @@ namespace UnityEngine.UI
         [SerializeField] private Color m_Color = Color.white;
         [SerializeField] private bool m_RaycastTarget = true;
 
-        public virtual Color color { get => m_Color; set => m_Color = value; }
+        // As in Unity, a changed color marks the graphic dirty, which asks the engine whether it is
+        // active: a destroyed graphic throws there.
+        public virtual Color color
+        {
+            get => m_Color;
+            set
+            {
+                if (m_Color == value) return;
+                m_Color = value;
+                if (m_destroyed) throw new MissingReferenceException($"The object of type '{GetType().Name}' has been destroyed but you are still trying to access it.");
+            }
+        }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         public RectTransform rectTransform => GetComponent<RectTransform>();
     }

@@ -8,12 +8,11 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    // Horizontal bits in the low byte, vertical bits above, so Top | Left == TopLeft.
+    // TextMeshPro's values: a horizontal bit in the low byte and a vertical bit above it, so each
+    // name holds both (Top is top centre, Left is middle left) and Top | Left is no alignment.
     public enum TextAlignmentOptions
     {
-        Left = 0x1, Center = 0x2,
-        Top = 0x100, Midline = 0x2000,
-        TopLeft = Top | Left, MidlineLeft = Midline | Left
+        TopLeft = 0x101, Top = 0x102, Left = 0x201, Center = 0x202, MidlineLeft = 0x2001
     }
 
     public enum TextOverflowModes { Overflow, Ellipsis }
