@@ -39,6 +39,9 @@ namespace ValheimResourceInventoryMod
         {
             var ui = ResourceInventoryMod.ResourceUI;
             if (ui == null || !ui.IsInitialized) return true;
+            // Only this peer's own pickup goes into this store; another client's is left to vanilla,
+            // which drops the item at that client's feet.
+            if (sender != ZNet.GetUID()) return true;
 
             var nview = Traverse.Create(__instance).Field("m_nview").GetValue<ZNetView>();
             var slots = Traverse.Create(__instance).Field("m_slots").GetValue<Transform[]>();

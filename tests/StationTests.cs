@@ -148,6 +148,13 @@ namespace Tests
             Assert.Equal(1, Stored("$item_meat_cooked"));
             Assert.Equal("Picked up: $item_meat_cooked x1", LastMessage);
             Assert.Empty(Object.FindObjectsOfType<ItemDrop>());
+
+            // Another client takes the next one: this store stays as it was, and the food lands at
+            // that client's feet.
+            Zdo(cooker).Set("slot1", "CookedMeat");
+            cooker.GetComponent<ZNetView>().InvokeRPCFrom(2L, "RPC_RemoveDoneItem", new Vector3(40f, 0f, 0f), 1);
+            Assert.Equal(1, Stored("$item_meat_cooked"));
+            Assert.Equal(new Vector3(40f, 0f, 0f), Object.FindObjectsOfType<ItemDrop>().Single().transform.position);
             AssertNoErrors();
         }
 
