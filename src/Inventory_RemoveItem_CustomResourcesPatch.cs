@@ -18,14 +18,17 @@ namespace ValheimResourceInventoryMod
         {
             var ui = ResourceInventoryMod.ResourceUI;
             if (ui == null || ui.inventorySlots == null || string.IsNullOrEmpty(name)) return;
+            // Only the player's bag counts the store (see the CountItems patch).
+            if (Player.m_localPlayer == null || __instance != Player.m_localPlayer.GetInventory()) return;
 
             int totalCustom = 0;
             var customSlots = new List<CustomInventorySlot>();
 
             foreach (var s in ui.inventorySlots)
             {
-                // Only quality 1 or lower, non-unique stacks with the exact shared name take part.
-                if (s.SharedName == name && s.Quality <= 1 && !s.IsUnique)
+                // The stacks CountItems counted take part: the exact shared name, at the asked quality
+                // (any quality when it is negative).
+                if (s.SharedName == name && (itemQuality < 0 || s.Quality == itemQuality))
                 {
                     totalCustom += s.Stack;
                     customSlots.Add(s);

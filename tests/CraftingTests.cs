@@ -35,6 +35,9 @@ namespace Tests
             var chest = new GameObject("Chest").AddComponent<Container>();
             chest.GetInventory().AddItem(NewItem("Wood", 3));
             Assert.Equal(3, chest.GetInventory().CountItems("$item_wood"));
+            chest.GetInventory().RemoveItem("$item_wood", 3);
+            Assert.Equal(0, chest.GetInventory().CountItems("$item_wood"));
+            Assert.Equal(12, Stored("$item_wood"));
 
             UI.AddItemFromPickup(NewItem("SwordIron", 1, quality: 3));
             Assert.Equal(1, Bag.CountItems("$item_sword_iron", 3));
@@ -43,7 +46,7 @@ namespace Tests
         }
 
         [Fact]
-        public void RemovalSpendsTheStoreOnlyForWhatTheBagLacksAndNeverUniqueOrUpgraded()
+        public void RemovalSpendsTheStoreOnlyForWhatTheBagLacksAsCountedUniqueAndUpgradedToo()
         {
             BagWood5StoreWood12();
             Bag.RemoveItem("$item_wood", 3);
@@ -54,8 +57,8 @@ namespace Tests
             Store.Add(new CustomInventorySlot { PrefabName = "Stone", SharedName = "$item_stone", Stack = 4, Quality = 2 });
             Bag.RemoveItem("$item_sword_iron", 1);
             Bag.RemoveItem("$item_stone", 4);
-            Assert.Equal(1, Stored("$item_sword_iron"));
-            Assert.Equal(4, Stored("$item_stone"));
+            Assert.Equal(0, Stored("$item_sword_iron"));
+            Assert.Equal(0, Stored("$item_stone"));
         }
     }
 }
