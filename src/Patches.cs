@@ -137,8 +137,11 @@ namespace ValheimResourceInventoryMod
 
         [HarmonyPatch("Hide")]
         [HarmonyPostfix]
-        public static void PostfixHide()
+        public static void PostfixHide(bool __runOriginal)
         {
+            // A Hide refused while the search field has focus leaves the inventory open.
+            if (!__runOriginal) return;
+
             // Hide our button when inventory closes
             if (resourceButton != null)
             {

@@ -283,6 +283,10 @@ namespace ValheimResourceInventoryMod
             {
                 controller.Hide(this);
             }
+            else if (filterController != null)
+            {
+                filterController.Hide(this);
+            }
         }
         
         /// <summary>

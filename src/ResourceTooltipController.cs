@@ -75,7 +75,7 @@ namespace ValheimResourceInventoryMod
             topicRect = topicText.rectTransform;
             topicText.fontSize = 18f;
             topicText.color = GUIManager.Instance.ValheimOrange;
-            topicText.alignment = TextAlignmentOptions.Top | TextAlignmentOptions.Left;
+            topicText.alignment = TextAlignmentOptions.TopLeft;
             topicText.enableWordWrapping = true;
             topicText.raycastTarget = false;
 
@@ -83,7 +83,7 @@ namespace ValheimResourceInventoryMod
             bodyRect = bodyText.rectTransform;
             bodyText.fontSize = 15f;
             bodyText.color = Color.white;
-            bodyText.alignment = TextAlignmentOptions.Top | TextAlignmentOptions.Left;
+            bodyText.alignment = TextAlignmentOptions.TopLeft;
             bodyText.enableWordWrapping = true;
             bodyText.raycastTarget = false;
 

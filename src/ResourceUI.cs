@@ -774,7 +774,8 @@ namespace ValheimResourceInventoryMod
 
         /// <summary>
         /// The tooltip controller is parented to the GUI root, not the panel, so it is destroyed
-        /// separately. Pooled cells went with the panel, so the pool list is emptied.
+        /// separately. Pooled cells and filter buttons went with the panel, so their lists are
+        /// emptied.
         /// </summary>
         public void Cleanup()
         {
@@ -789,6 +790,7 @@ namespace ValheimResourceInventoryMod
             }
             isCreated = false;
             cellPool.Clear();
+            quickFilterButtons.Clear();
             itemMetaCache.Clear();            
             if (tooltipController != null)
             {

@@ -221,6 +221,7 @@ namespace Tests
             InventoryGui.instance.Hide();
             Assert.True(InventoryGui.IsVisible());
             Assert.True(UI.IsVisible());
+            Assert.True(ItemsButton.activeSelf);
 
             Click(new Vector2(100f, 1000f));
             Assert.False(UI.IsSearchFieldFocused());
@@ -264,6 +265,15 @@ namespace Tests
             Assert.Equal("Filter by Ammo", Text(tip, "Body"));
             PointAt(new Vector2(100f, 1000f));
             Assert.False(tip.activeSelf);
+
+            // The panel is built again after a cleanup: the new buttons work.
+            UI.Cleanup();
+            Frames();
+            Click(ItemsButton);
+            Click(Filter("Weapons"));
+            Wait(0.3f);
+            Assert.Equal(new[] { "$item_sword_iron" }, Shown());
+            Assert.Equal(Color.white, Filter("All").GetComponent<Image>().color);
         }
 
         [Fact]
@@ -276,6 +286,8 @@ namespace Tests
             Assert.True(Tip.activeSelf);
             Assert.True(sword.transform.Find("hoverSelected").gameObject.activeSelf);
             Assert.Equal("<color=#B233FF>Iron sword [3★]</color>", Text(Tip, "Topic"));
+            foreach (var part in new[] { "Topic", "Body" })
+                Assert.Equal(TextAlignmentOptions.TopLeft, Tip.transform.Find(part).GetComponent<TMP_Text>().alignment);
             Lines(body, new[] { "Quality: <color=orange>3</color>", "RMB - move 1 piece to inventory", "Ctrl+LMB - drop 1 piece" },
                 new[] { "select quantity", "use from InfinityInventory", "cooking" });
 
