@@ -72,8 +72,9 @@ namespace ValheimResourceInventoryMod
         }
 
         /// <summary>
-        /// Delete and a successful Use return early, so no other hotkey runs in that frame. The
-        /// later hotkeys do not exclude each other, so several bound to the same key all fire.
+        /// Nothing runs while the search field has focus. Delete, a successful Use and a drop that
+        /// could not be made return early, so no other hotkey runs in that frame. The later
+        /// hotkeys do not exclude each other, so several bound to the same key all fire.
         /// </summary>
         void Update()
         {
@@ -100,6 +101,10 @@ namespace ValheimResourceInventoryMod
             bool isHovered = rt.rect.Contains(localMousePosition);
             
             if (!isHovered)
+                return;
+
+            // Keys typed into the search field are text, not hotkeys.
+            if (resourceUI.IsSearchFieldFocused())
                 return;
             
             // Delete = destroy item immediately
@@ -196,11 +201,17 @@ namespace ValheimResourceInventoryMod
                     var itemData = slot.ToItemData();
                     // The slot is removed from the list once its count reaches zero. A full
                     // refresh then rebuilds the cells; otherwise only this cell's amount text is
-                    // updated.
+                    // updated. Only an item that lands in the world leaves the store.
                     if (itemData != null)
                     {
                         // Create a copy with only 1 item
                         itemData.m_stack = 1;
+
+                        // Drop to world
+                        var resourceDrop = GetComponent<ResourceDrop>();
+                        if (resourceDrop == null || !resourceDrop.TryDropItemToWorld(itemData, 1))
+                            return;
+
                         slot.Stack--; // Decrease our slot
                         
                         bool wasRemoved = false;
@@ -208,13 +219,6 @@ namespace ValheimResourceInventoryMod
                         {
                             resourceUI.inventorySlots.Remove(slot);
                             wasRemoved = true;
-                        }
-                        
-                        // Drop to world
-                        var resourceDrop = GetComponent<ResourceDrop>();
-                        if (resourceDrop != null)
-                        {
-                            resourceDrop.TryDropItemToWorld(itemData, 1);
                         }
                         
                         if (wasRemoved)
@@ -245,16 +249,15 @@ namespace ValheimResourceInventoryMod
                             // Create a copy with all items
                             var totalItems = slot.Stack;
                             itemData.m_stack = totalItems;
+
+                            // Drop to world; only a stack that lands there leaves the store.
+                            var resourceDrop = GetComponent<ResourceDrop>();
+                            if (resourceDrop == null || !resourceDrop.TryDropItemToWorld(itemData, totalItems))
+                                return;
+
                             slot.Stack = 0;
                             
                             resourceUI.inventorySlots.Remove(slot);
-                            
-                            // Drop to world
-                            var resourceDrop = GetComponent<ResourceDrop>();
-                            if (resourceDrop != null)
-                            {
-                                resourceDrop.TryDropItemToWorld(itemData, totalItems);
-                            }
                             
                             resourceUI.OnResourcesChanged();
                         }
@@ -264,9 +267,9 @@ namespace ValheimResourceInventoryMod
             
             // Quick move to container (configurable)
             var quickMoveShortcut = ResourceInventoryMod.HotkeyQuickMoveToContainer.Value;
-            // There are no mouse-binding or search-focus checks here. A container counts as open
-            // when InventoryGui's private m_currentContainer, read through Harmony's Traverse, is
-            // set, and the whole stack is moved.
+            // There is no mouse-binding check here. A container counts as open when InventoryGui's
+            // private m_currentContainer, read through Harmony's Traverse, is set, and the whole
+            // stack is moved.
             if (ResourceInventoryMod.IsShortcutDown(quickMoveShortcut))
             {
                 if (InventoryGui.instance != null)

@@ -63,33 +63,39 @@ namespace ValheimResourceInventoryMod
 
       itemData.m_stack = dropCount;
 
+      // Only what lands in the world leaves the store.
+      if (!TryDropItemToWorld(itemData, dropCount)) return;
+
       // An emptied slot is removed from the list before the UI refresh.
       slot.Stack -= dropCount;
       if (slot.Stack <= 0)
         resourceUI.inventorySlots.Remove(slot);
 
-      TryDropItemToWorld(itemData, dropCount);
       resourceUI.OnResourcesChanged(false);
     }
 
-    public void TryDropItemToWorld(ItemDrop.ItemData itemData, int dropCount)
+    /// <summary>
+    /// True when the item was put into the world.
+    /// </summary>
+    public bool TryDropItemToWorld(ItemDrop.ItemData itemData, int dropCount)
     {
-      if (dropCount <= 0) return;
-      if (Player.m_localPlayer == null) return;
+      if (dropCount <= 0) return false;
+      if (Player.m_localPlayer == null) return false;
 
       Vector3 pos = GetDropPosition(Player.m_localPlayer.transform);
       Vector3 vel = Player.m_localPlayer.transform.forward * 2f + Vector3.up * 1.5f;
 
       // The game's static DropItem is tried first. Spawning the prefab directly is the fallback.
       if (TryCallStaticDropItem(itemData, pos, vel, Player.m_localPlayer.gameObject))
-        return;
+        return true;
 
+      GameObject dropObj = null;
       try
       {
         GameObject prefab = itemData.m_dropPrefab;
-        if (prefab == null) return;
+        if (prefab == null) return false;
 
-        GameObject dropObj = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.identity);
+        dropObj = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.identity);
         ItemDrop drop = dropObj.GetComponent<ItemDrop>();
         if (drop != null)
         {
@@ -109,6 +115,7 @@ namespace ValheimResourceInventoryMod
         }
       }
       catch (Exception) { }
+      return dropObj != null;
     }
 
     private Vector3 GetDropPosition(Transform playerTransform)

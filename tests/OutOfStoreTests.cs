@@ -100,6 +100,12 @@ namespace Tests
         public void Delete()
         {
             var cell = Open(("Wood", 30), ("Stone", 5));
+            // Delete while typing in the search field edits the text, not the store.
+            Click(Panel.transform.Find("SearchInputField").gameObject);
+            PointAt(Center(cell));
+            Press(KeyCode.Delete);
+            Assert.Equal(30, Stored("$item_wood"));
+            Click(Panel.transform.Find("ResourceViewport").gameObject);
             PointAt(Center(cell));
             Press(KeyCode.Delete);
             Assert.Equal(0, Stored("$item_wood"));
@@ -223,6 +229,13 @@ namespace Tests
             Assert.Empty(Store);
             Assert.Empty(Cells());
             Assert.Equal(2, Object.FindObjectsOfType<ItemDrop>().Length);
+
+            // With no local player nothing can be dropped, so the store keeps the item.
+            UI.AddItemFromPickup(NewItem("Stone", 3));
+            Object.Destroy(Player.gameObject);
+            Frames();
+            Click(CellOf("Stone"), KeyCode.Mouse0, KeyCode.LeftControl);
+            Assert.Equal(3, Stored("$item_stone"));
         }
 
         [Fact]
