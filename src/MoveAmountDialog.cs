@@ -139,7 +139,7 @@ namespace ValheimResourceInventoryMod
             // first.
             CreateOverlay();
             CreateDialogPanel();
-            // Paired with BlockInput(false) in both Close and OnDestroy.
+            // Paired with BlockInput(false) in Close, or in OnDestroy when it was never closed.
             GUIManager.BlockInput(true);
         }
 
@@ -473,8 +473,8 @@ namespace ValheimResourceInventoryMod
                 Current = null;
             }
 
-            // Destroy is deferred to the end of the frame; OnDestroy then repeats the input
-            // release, and that is harmless.
+            // Destroy is deferred to the end of the frame; OnDestroy then leaves input alone, as a
+            // newer dialog may have blocked it meanwhile.
             Destroy(gameObject);
         }
 
@@ -500,7 +500,8 @@ namespace ValheimResourceInventoryMod
         /// </summary>
         private void OnDestroy()
         {
-            GUIManager.BlockInput(false);
+            if (!isClosing)
+                GUIManager.BlockInput(false);
             if (Current == this)
             {
                 Current = null;

@@ -412,6 +412,8 @@ namespace ValheimResourceInventoryMod
 
         if (sourceInventory != null)
         {
+          // The stack may have shrunk since the dialog opened; no more than it holds is moved.
+          amount = Mathf.Min(amount, targetItemData.m_stack);
           // 1. Помещаем в кастомный инвентарь копию с выбранным размером стака
           ItemDrop.ItemData newItem = targetItemData.Clone();
           newItem.m_stack = amount;
@@ -487,11 +489,12 @@ namespace ValheimResourceInventoryMod
 
     /// <summary>
     /// Covers destruction without Close, for example when the parent is destroyed, so input is
-    /// never left blocked. A second release after Close is harmless here.
+    /// never left blocked. After Close it was released already, and a newer dialog may hold it now.
     /// </summary>
     private void OnDestroy()
     {
-      GUIManager.BlockInput(false);
+      if (!isClosing)
+        GUIManager.BlockInput(false);
       if (Current == this)
         Current = null;
     }

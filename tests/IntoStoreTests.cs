@@ -208,6 +208,17 @@ namespace Tests
             Click(DialogPart(dialog, "Panel/OKButton"));
             Assert.Empty(Store);
 
+            // Part of the stack was taken from the chest before OK: only what is left is moved.
+            var coal = NewItem("Coal", 9);
+            chest.GetInventory().AddItem(coal);
+            PointAt(Center(ChestSlot(0)));
+            dialog = CtrlX();
+            chest.GetInventory().RemoveItem(coal, 5);
+            Click(DialogPart(dialog, "Panel/OKButton"));
+            Assert.Equal(4, Store.Single().Stack);
+            Assert.Empty(chest.GetInventory().GetAllItems());
+            Store.Clear();
+
             // An item in hand: the dialog opens at the pointer, wherever that is.
             Click(BagSlot(0));
             PointAt(new Vector2(300f, 900f));
