@@ -99,7 +99,7 @@ namespace ValheimResourceInventoryMod
         /// Returns false (vanilla skipped) whenever it handled the attempt, whether it succeeded or
         /// refused. It returns true only when the store UI is gone.
         /// </summary>
-        static bool UsePriorityItem(CookingStation __instance, Humanoid user, CustomInventorySlot slot, ref bool result)
+        static bool UsePriorityItem(CookingStation station, Humanoid user, CustomInventorySlot slot, ref bool result)
         {
             var ui = ValheimResourceInventoryMod.ResourceInventoryMod.ResourceUI;
             if (ui == null)
@@ -109,14 +109,14 @@ namespace ValheimResourceInventoryMod
 
             // Fire and free-slot checks run before the stack is touched, so a refused attempt uses
             // up nothing.
-            if (__instance.m_requireFire && !Traverse.Create(__instance).Method("IsFireLit").GetValue<bool>())
+            if (station.m_requireFire && !Traverse.Create(station).Method("IsFireLit").GetValue<bool>())
             {
                 user.Message(MessageHud.MessageType.Center, "$msg_needfire");
                 result = false;
                 return false;
             }
 
-            int freeSlot = Traverse.Create(__instance).Method("GetFreeSlot").GetValue<int>();
+            int freeSlot = Traverse.Create(station).Method("GetFreeSlot").GetValue<int>();
             if (freeSlot == -1)
             {
                 user.Message(MessageHud.MessageType.Center, "$msg_nocookroom");
@@ -137,7 +137,7 @@ namespace ValheimResourceInventoryMod
                 if (prefab != null) prefabName = prefab.name;
             }
             
-            var nview = Traverse.Create(__instance).Field("m_nview").GetValue<ZNetView>();
+            var nview = Traverse.Create(station).Field("m_nview").GetValue<ZNetView>();
             if (nview != null)
             {
                  if (!nview.HasOwner()) nview.ClaimOwnership();
@@ -229,7 +229,7 @@ namespace ValheimResourceInventoryMod
             return null;
         }
         
-        static bool UsePriorityItem(CookingStation __instance, Humanoid user, CustomInventorySlot slot, ref bool result)
+        static bool UsePriorityItem(CookingStation station, Humanoid user, CustomInventorySlot slot, ref bool result)
         {
             var ui = ValheimResourceInventoryMod.ResourceInventoryMod.ResourceUI;
             if (ui == null)
@@ -237,14 +237,14 @@ namespace ValheimResourceInventoryMod
                 return true;
             }
 
-            if (__instance.m_requireFire && !Traverse.Create(__instance).Method("IsFireLit").GetValue<bool>())
+            if (station.m_requireFire && !Traverse.Create(station).Method("IsFireLit").GetValue<bool>())
             {
                 user.Message(MessageHud.MessageType.Center, "$msg_needfire");
                 result = false;
                 return false;
             }
 
-            int freeSlot = Traverse.Create(__instance).Method("GetFreeSlot").GetValue<int>();
+            int freeSlot = Traverse.Create(station).Method("GetFreeSlot").GetValue<int>();
             if (freeSlot == -1)
             {
                 user.Message(MessageHud.MessageType.Center, "$msg_nocookroom");
@@ -262,7 +262,7 @@ namespace ValheimResourceInventoryMod
                 if (prefab != null) prefabName = prefab.name;
             }
             
-            var nview = Traverse.Create(__instance).Field("m_nview").GetValue<ZNetView>();
+            var nview = Traverse.Create(station).Field("m_nview").GetValue<ZNetView>();
             if (nview != null)
             {
                  if (!nview.HasOwner()) nview.ClaimOwnership();

@@ -217,7 +217,7 @@ namespace ValheimResourceInventoryMod
             float tw = root.sizeDelta.x;
             float th = root.sizeDelta.y;
 
-            float right_edge_limit = (cw / 2f) - (tw / 2f) - ScreenPadding;
+            float rightEdgeLimit = (cw / 2f) - (tw / 2f) - ScreenPadding;
 
             // When the tooltip would pass the right limit, it flips to the left side of the anchor
             // instead.
@@ -229,7 +229,7 @@ namespace ValheimResourceInventoryMod
             }
 
             // Example: with cw = 1920 and tw = 200, x is clamped between -630 and 1090.
-            x = Mathf.Clamp(x, -cw / 2f + tw / 2f + ScreenPadding, right_edge_limit);
+            x = Mathf.Clamp(x, -cw / 2f + tw / 2f + ScreenPadding, rightEdgeLimit);
             y = Mathf.Clamp(y, -ch / 2f + th / 2f + ScreenPadding, ch / 2f - th / 2f - ScreenPadding);
 
             root.anchoredPosition = new Vector2(x, y);

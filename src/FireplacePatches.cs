@@ -124,9 +124,9 @@ namespace ValheimResourceInventoryMod
                         return false;
                     }
 
+                    float x = UnityEngine.Random.Range(-__instance.m_fireworksMaxRandomAngle, __instance.m_fireworksMaxRandomAngle);
                     float z = UnityEngine.Random.Range(-__instance.m_fireworksMaxRandomAngle, __instance.m_fireworksMaxRandomAngle);
-                    float y = UnityEngine.Random.Range(-__instance.m_fireworksMaxRandomAngle, __instance.m_fireworksMaxRandomAngle);
-                    Quaternion rotation = Quaternion.Euler(z, 0f, y);
+                    Quaternion rotation = Quaternion.Euler(x, 0f, z);
 
                     // Consume from vanilla first
                     int remaining = fireworkItem.m_fireworkItemCount;

@@ -199,11 +199,11 @@ namespace ValheimResourceInventoryMod
       rt.anchoredPosition = new Vector2(0, -20);
 
       var tmp = titleObj.AddComponent<TextMeshProUGUI>();
-      string itemName = "Move to Infinity inventory";
+      string titleLabel = "Move to Infinity inventory";
       // Stars are shown only for quality above 1.
       if (targetItemData != null && targetItemData.m_quality > 1)
-        itemName += $" [{targetItemData.m_quality}★]";
-      tmp.text = itemName;
+        titleLabel += $" [{targetItemData.m_quality}★]";
+      tmp.text = titleLabel;
       tmp.font = GUIManager.Instance.TMP_AveriaSansLibre;
       tmp.fontSize = 22;
       tmp.color = GUIManager.Instance.ValheimOrange;

@@ -142,10 +142,10 @@ namespace ValheimResourceInventoryMod
                 // Modifiers are matched by searching the serialized shortcut text for "Control",
                 // "Shift" and "Alt". Either the left or the right key satisfies each one, and
                 // extra held modifiers are not rejected.
-                var SSsec = prioritizeShortcut.Serialize();
-                if (SSsec.Contains("Control") && (!Input.GetKey(KeyCode.LeftControl) && !Input.GetKey(KeyCode.RightControl))) modifiersMatch = false;
-                if (SSsec.Contains("Shift") && (!Input.GetKey(KeyCode.LeftShift) && !Input.GetKey(KeyCode.RightShift))) modifiersMatch = false;
-                if (SSsec.Contains("Alt") && (!Input.GetKey(KeyCode.LeftAlt) && !Input.GetKey(KeyCode.RightAlt))) modifiersMatch = false;
+                var serialized = prioritizeShortcut.Serialize();
+                if (serialized.Contains("Control") && (!Input.GetKey(KeyCode.LeftControl) && !Input.GetKey(KeyCode.RightControl))) modifiersMatch = false;
+                if (serialized.Contains("Shift") && (!Input.GetKey(KeyCode.LeftShift) && !Input.GetKey(KeyCode.RightShift))) modifiersMatch = false;
+                if (serialized.Contains("Alt") && (!Input.GetKey(KeyCode.LeftAlt) && !Input.GetKey(KeyCode.RightAlt))) modifiersMatch = false;
 
                 if (modifiersMatch)
                 {

@@ -140,10 +140,10 @@ namespace ValheimResourceInventoryMod
                     if (prefab != null)
                     {
                         slot.PrefabName = prefab.name;
-                        var ec = prefab.GetComponent<ItemDrop>();
-                        if (ec?.m_itemData != null)
+                        var itemDrop = prefab.GetComponent<ItemDrop>();
+                        if (itemDrop?.m_itemData != null)
                         {
-                            slot.Durability = ec.m_itemData.m_shared.m_maxDurability;
+                            slot.Durability = itemDrop.m_itemData.m_shared.m_maxDurability;
                         }
                     }
 

@@ -58,7 +58,7 @@ namespace ValheimResourceInventoryMod
                 return false;
 
             var ui = ResourceInventoryMod.ResourceUI;
-            var playerInv = grid?.GetInventory();
+            var inventory = grid?.GetInventory();
 
             // Both checks run before anything changes, so a failure leaves both inventories
             // untouched.
@@ -68,7 +68,7 @@ namespace ValheimResourceInventoryMod
                 return false;
             }
 
-            if (playerInv == null)
+            if (inventory == null)
             {
                 ModLog.Warn("MoveItemToCustom: inventory == null");
                 return false;
@@ -80,7 +80,7 @@ namespace ValheimResourceInventoryMod
             // The item is added to the custom storage first, then removed from its source
             // inventory.
             ui.AddItemFromPickup(item); 
-            playerInv.RemoveItem(item);
+            inventory.RemoveItem(item);
 
             // A slot count of -1 means the list was null.
             ModLog.Info($"MoveItemToCustom: {item.m_shared.m_name} x{item.m_stack} " +
@@ -91,7 +91,7 @@ namespace ValheimResourceInventoryMod
     }
 
     [HarmonyPatch(typeof(InventoryGui), "Update")]
-    internal static class InventoryGui_GUICTRLX_Patch
+    internal static class InventoryGui_Update_QuickMoveHotkeys_Patch
     {
         /// <summary>
         /// Runs only while the inventory screen is active.

@@ -1709,21 +1709,21 @@ namespace ValheimResourceInventoryMod
                     return;
                 }
 
-                int originalAmountToMove = amount;
+                int leftToMove = amount;
                 int currentlyMoved = 0;
 
                 foreach (var existingSlot in existingSlots)
                 {
-                    if (originalAmountToMove <= 0)
+                    if (leftToMove <= 0)
                         break;
 
                     int slotSpace = maxStack - existingSlot.m_stack;
-                    int spaceToUse = Mathf.Min(originalAmountToMove, slotSpace);
+                    int spaceToUse = Mathf.Min(leftToMove, slotSpace);
 
                     if (spaceToUse > 0)
                     {
                         existingSlot.m_stack += spaceToUse;
-                        originalAmountToMove -= spaceToUse;
+                        leftToMove -= spaceToUse;
                         currentlyMoved += spaceToUse;
                         // m_stack is written directly instead of going through AddItem, so the
                         // inventory's Changed method is called by name through Traverse to signal
@@ -1732,9 +1732,9 @@ namespace ValheimResourceInventoryMod
                     }
                 }
 
-                while (originalAmountToMove > 0)
+                while (leftToMove > 0)
                 {
-                    int chunkSize = Mathf.Min(originalAmountToMove, maxStack);
+                    int chunkSize = Mathf.Min(leftToMove, maxStack);
                     var item = slot.ToItemData();
                     if (item == null) break;
                     item.m_stack = chunkSize;
@@ -1743,7 +1743,7 @@ namespace ValheimResourceInventoryMod
                     // counts toward currentlyMoved.
                     if (inventory.AddItem(item))
                     {
-                        originalAmountToMove -= chunkSize;
+                        leftToMove -= chunkSize;
                         currentlyMoved += chunkSize;
                     }
                     else
@@ -1834,21 +1834,21 @@ namespace ValheimResourceInventoryMod
                     return false;
                 }
 
-                int originalAmountToMove = amount;
+                int leftToMove = amount;
                 int currentlyMoved = 0;
 
                 foreach (var existingSlot in existingSlots)
                 {
-                    if (originalAmountToMove <= 0)
+                    if (leftToMove <= 0)
                         break;
 
                     int slotSpace = maxStack - existingSlot.m_stack;
-                    int spaceToUse = Mathf.Min(originalAmountToMove, slotSpace);
+                    int spaceToUse = Mathf.Min(leftToMove, slotSpace);
 
                     if (spaceToUse > 0)
                     {
                         existingSlot.m_stack += spaceToUse;
-                        originalAmountToMove -= spaceToUse;
+                        leftToMove -= spaceToUse;
                         currentlyMoved += spaceToUse;
                         // Same direct m_stack edit as the bag path, so the container inventory's
                         // Changed method is called by name too.
@@ -1856,16 +1856,16 @@ namespace ValheimResourceInventoryMod
                     }
                 }
 
-                while (originalAmountToMove > 0)
+                while (leftToMove > 0)
                 {
-                    int chunkSize = Mathf.Min(originalAmountToMove, maxStack);
+                    int chunkSize = Mathf.Min(leftToMove, maxStack);
                     var item = slot.ToItemData();
                     if (item == null) break;
                     item.m_stack = chunkSize;
 
                     if (containerInventory.AddItem(item))
                     {
-                        originalAmountToMove -= chunkSize;
+                        leftToMove -= chunkSize;
                         currentlyMoved += chunkSize;
                     }
                     else
@@ -2348,17 +2348,17 @@ namespace ValheimResourceInventoryMod
 
             // The extra select-quantity and drop-all hints appear only when CanDoStackOperations
             // is true.
-            bool hasDurability = item.Slot.CanDoStackOperations();
+            bool canStack = item.Slot.CanDoStackOperations();
             string hotkeyMove = FormatHotkey(ResourceInventoryMod.HotkeyMoveOne.Value);
             string hotkeySelect = FormatHotkey(ResourceInventoryMod.HotkeySelectQuantity.Value);
             string hotkeyDropOne = FormatHotkey(ResourceInventoryMod.HotkeyDropOne.Value);
             string hotkeyDropAll = FormatHotkey(ResourceInventoryMod.HotkeyDropAll.Value);            
-            string hotkeyMoveAll = FormatHotkey(ResourceInventoryMod.HotkeyQuickMoveToContainer.Value);
+            string hotkeyMoveToContainer = FormatHotkey(ResourceInventoryMod.HotkeyQuickMoveToContainer.Value);
             string hotkeyPrioritize = FormatHotkey(ResourceInventoryMod.HotkeyPrioritizeItem.Value);
 
             tooltipBody += "\n\n<color=#A0A0A0>" + hotkeyMove + " - move 1 piece to inventory</color>";
                         
-            if (hasDurability)
+            if (canStack)
             {
                 tooltipBody += "\n<color=#A0A0A0>" + hotkeySelect + " - select quantity</color>";
                 tooltipBody += "\n<color=#A0A0A0>" + hotkeyDropOne + " - drop 1 piece</color>";
@@ -2369,7 +2369,7 @@ namespace ValheimResourceInventoryMod
                 tooltipBody += "\n<color=#A0A0A0>" + hotkeyDropOne + " - drop 1 piece</color>";
             }
 
-            tooltipBody += "\n<color=#A0A0A0>" + hotkeyMoveAll + " - move all to container</color>";
+            tooltipBody += "\n<color=#A0A0A0>" + hotkeyMoveToContainer + " - move all to container</color>";
 
             if (IsConsumableSlot(item.Slot))
             {
