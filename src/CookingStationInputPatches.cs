@@ -25,7 +25,7 @@ namespace ValheimResourceInventoryMod
         if (Traverse.Create(__instance).Method("HaveDoneItem").GetValue<bool>())
             return true;
 
-        var ui = ValheimResourceInventoryMod.ResourceInventoryMod.ResourceUI;
+        var ui = ResourceInventoryMod.ResourceUI;
         if (ui == null || ui.inventorySlots == null)
             return true;
 
@@ -101,7 +101,7 @@ namespace ValheimResourceInventoryMod
         /// </summary>
         static bool UsePriorityItem(CookingStation station, Humanoid user, CustomInventorySlot slot, ref bool result)
         {
-            var ui = ValheimResourceInventoryMod.ResourceInventoryMod.ResourceUI;
+            var ui = ResourceInventoryMod.ResourceUI;
             if (ui == null)
             {
                 return true;
@@ -166,7 +166,7 @@ namespace ValheimResourceInventoryMod
             if (hold || alt) return true;
             if (Traverse.Create(__instance).Method("HaveDoneItem").GetValue<bool>()) return true;
 
-            var ui = ValheimResourceInventoryMod.ResourceInventoryMod.ResourceUI;
+            var ui = ResourceInventoryMod.ResourceUI;
             if (ui == null || ui.inventorySlots == null)
                 return true;
 
@@ -231,7 +231,7 @@ namespace ValheimResourceInventoryMod
         
         static bool UsePriorityItem(CookingStation station, Humanoid user, CustomInventorySlot slot, ref bool result)
         {
-            var ui = ValheimResourceInventoryMod.ResourceInventoryMod.ResourceUI;
+            var ui = ResourceInventoryMod.ResourceUI;
             if (ui == null)
             {
                 return true;
@@ -310,7 +310,7 @@ namespace ValheimResourceInventoryMod
                     return false;
                 }
                 
-                var ui = ValheimResourceInventoryMod.ResourceInventoryMod.ResourceUI;
+                var ui = ResourceInventoryMod.ResourceUI;
                 // If the regular inventory holds the item, vanilla takes it from there and the
                 // custom store stays untouched.
                 if (user.GetInventory().HaveItem(hoveredItem.m_shared.m_name))
@@ -366,7 +366,7 @@ namespace ValheimResourceInventoryMod
         
         static ItemDrop.ItemData GetHoveredItemFromGrid(InventoryGrid grid)
         {
-            return ValheimResourceInventoryMod.InventoryHover.GetHoveredItem(grid);
+            return InventoryHover.GetHoveredItem(grid);
         }
         
         static bool IsItemAllowed(CookingStation station, ItemDrop.ItemData item)
@@ -386,7 +386,7 @@ namespace ValheimResourceInventoryMod
     {
         static bool Prefix(CookingStation __instance, Switch sw, Humanoid user, ItemDrop.ItemData item, ref bool __result)
         {
-            var ui = ValheimResourceInventoryMod.ResourceInventoryMod.ResourceUI;
+            var ui = ResourceInventoryMod.ResourceUI;
             if (ui == null || ui.inventorySlots == null)
                 return true;
 
@@ -444,7 +444,7 @@ namespace ValheimResourceInventoryMod
     {
         static void Postfix(CookingStation __instance, Player player, Switch switchRef, ref List<string> items)
         {
-            var ui = ValheimResourceInventoryMod.ResourceInventoryMod.ResourceUI;
+            var ui = ResourceInventoryMod.ResourceUI;
             if (ui == null || ui.inventorySlots == null) return;
 
             if (switchRef == null || switchRef == __instance.m_addFoodSwitch)
@@ -485,7 +485,7 @@ namespace ValheimResourceInventoryMod
             // never blocks them.
             if (__result) return; 
 
-            var ui = ValheimResourceInventoryMod.ResourceInventoryMod.ResourceUI;
+            var ui = ResourceInventoryMod.ResourceUI;
             if (ui == null || ui.inventorySlots == null) return;
 
 

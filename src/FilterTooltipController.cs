@@ -171,16 +171,16 @@ namespace ValheimResourceInventoryMod
             topicRect.anchorMax = new Vector2(1f, 1f);
             topicRect.pivot = new Vector2(0.5f, 1f);
             topicRect.anchoredPosition = new Vector2(0f, -Padding);
-            // Because the anchors stretch, -32 makes the text width 200 - 32 = 168. This must stay
-            // equal to Padding*2 so that it matches the measured innerWidth.
-            topicRect.sizeDelta = new Vector2(-32f, topicHeight);
+            // Because the anchors stretch, -Padding*2 makes the text width 200 - 32 = 168, the
+            // measured innerWidth.
+            topicRect.sizeDelta = new Vector2(-(Padding * 2f), topicHeight);
 
             float bodyTopY = Padding + topicHeight + (topicHeight > 0f ? Gap : 0f);
             bodyRect.anchorMin = new Vector2(0f, 1f);
             bodyRect.anchorMax = new Vector2(1f, 1f);
             bodyRect.pivot = new Vector2(0.5f, 1f);
             bodyRect.anchoredPosition = new Vector2(0f, -bodyTopY);
-            bodyRect.sizeDelta = new Vector2(-32f, bodyHeight);
+            bodyRect.sizeDelta = new Vector2(-(Padding * 2f), bodyHeight);
 
             // Applies the new sizes immediately, so the UpdatePosition call that follows reads the
             // updated sizeDelta.

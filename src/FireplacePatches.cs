@@ -64,7 +64,7 @@ namespace ValheimResourceInventoryMod
                             if (slot.Stack <= 0)
                                 ui.inventorySlots.Remove(slot);
 
-                            nview.InvokeRPC("RPC_AddFuel", new object[0]);
+                            nview.InvokeRPC("RPC_AddFuel");
                             user.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$msg_fireadding", item.m_shared.m_name), 0, null);
                             ui.OnResourcesChanged();
                             __result = true;
@@ -234,7 +234,7 @@ namespace ValheimResourceInventoryMod
 
                 // The original is skipped, so the effect and message are produced here. Because
                 // __result is not set, the skipped Interact returns false.
-                nview.InvokeRPC("RPC_AddFuel", new object[0]);
+                nview.InvokeRPC("RPC_AddFuel");
                 __instance.m_fuelAddedEffects.Create(__instance.transform.position, __instance.transform.rotation, null, 1f, -1, ZDOID.None);
                 user.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$msg_fireadding", itemName), 0, null);
                 ui.OnResourcesChanged();

@@ -57,7 +57,7 @@ namespace ValheimResourceInventoryMod
                 if (rect == null) continue;
 
                 // Point expressed in element-local space
-                Vector2 local  = (Vector2)rect.InverseTransformPoint(mouse);
+                Vector2 local  = rect.InverseTransformPoint(mouse);
 
                 // The mouse point and rect.rect are both in the element's local space, so the test
                 // accounts for the element's position, pivot and scale.
@@ -80,8 +80,7 @@ namespace ValheimResourceInventoryMod
         public static ItemDrop.ItemData? GetHoveredItem(InventoryGrid grid)
         {
             // Convenience overload for callers that do not need the anchor position.
-            Vector3 tmp;
-            return GetHoveredItem(grid, out tmp);
+            return GetHoveredItem(grid, out _);
         }
 
         public static ItemDrop.ItemData? GetHoveredItem(InventoryGrid grid, out Vector3 screenPosition)

@@ -43,10 +43,9 @@ namespace ValheimResourceInventoryMod
 
             if (amount <= mainCount) return;
 
-            int overflow = amount - mainCount;
+            int remaining = amount - mainCount;
             amount = mainCount;
 
-            int remaining = overflow;
             // Walks from the last matching slot backwards; whole slots up to the remainder are
             // removed, and at most one slot is reduced.
             for (int i = customSlots.Count - 1; i >= 0 && remaining > 0; i--)

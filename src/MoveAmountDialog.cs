@@ -187,10 +187,10 @@ namespace ValheimResourceInventoryMod
             panelImg.raycastTarget = true;
             
             // Add outline to panel
-            var outline = panel.AddComponent<Outline>();
+            panel.AddComponent<Outline>();
             
             // Add DragWindowCntrl for dragging
-            var dragCntrl = panel.AddComponent<DragWindowCntrl>();
+            panel.AddComponent<DragWindowCntrl>();
 
             // The slider must exist before OnConfirm can run, since OnConfirm reads
             // amountSlider.value.

@@ -326,7 +326,7 @@ namespace ValheimResourceInventoryMod
             emptyResultText.gameObject.SetActive(false);
             
             resourcePanel.AddComponent<DragWindowCntrl>();
-            var dragControl = resourcePanel.AddComponent<DragWindowCntrl>();
+            resourcePanel.AddComponent<DragWindowCntrl>();
            
             // Drags that start on the panel, whether moving the window or scrolling, set
             // isDragging, and RefreshUI skips work while it is set.
@@ -1012,7 +1012,7 @@ namespace ValheimResourceInventoryMod
             if (string.IsNullOrEmpty(prefabNameToCheck))
                 return false;
 
-            return Traverse.Create(station).Method("IsItemAllowed", new Type[] { typeof(string) }).GetValue<bool>(new object[] { prefabNameToCheck });
+            return Traverse.Create(station).Method("IsItemAllowed", new Type[] { typeof(string) }).GetValue<bool>(prefabNameToCheck);
         }
 
         /// <summary>
@@ -1035,7 +1035,7 @@ namespace ValheimResourceInventoryMod
                 if (string.IsNullOrEmpty(prefabNameToCheck))
                     continue;
 
-                if (Traverse.Create(station).Method("IsItemAllowed", new Type[] { typeof(string) }).GetValue<bool>(new object[] { prefabNameToCheck }))
+                if (Traverse.Create(station).Method("IsItemAllowed", new Type[] { typeof(string) }).GetValue<bool>(prefabNameToCheck))
                 {
                     return slot.SharedName;
                 }
